@@ -1,0 +1,4 @@
+namespace QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces
+{
+    public delegate void SsnReceived(string ssn);
+}

@@ -1,0 +1,13 @@
+namespace QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces
+{
+    /// <summary>
+    /// Host outcome sent back to the device after authorization.
+    /// </summary>
+    public enum TransactionResponse
+    {
+        Approved = 1,
+        Declined = 2,
+        BadPin = 3,
+        UnableToGoOnline = 4
+    }
+}
