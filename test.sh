@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds the solution and runs its tests on a clean machine: installs what is missing, starts CUPS
+# with the test print queues, and ends with the line "N passed, N failed".
+set -u
+cd "$(dirname "$0")"
+
+missing=""
+for package in mono-devel libgdiplus cups wkhtmltopdf xvfb; do
+    dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
+done
+if [ -n "$missing" ]; then
+    apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing || exit 1
+fi
+
+if ! lpstat -r >/dev/null 2>&1; then
+    mkdir -p /run/cups && /usr/sbin/cupsd && sleep 1
+fi
+lpadmin -p Drawer -E -v socket://127.0.0.1:9100 -m raw 2>/dev/null
+
+log=$(mktemp)
+xvfb-run -a dotnet test QUAVONIX.Shell.slnx 2>&1 | tee "$log"
+status=${PIPESTATUS[0]}
+grep -E '^(Passed|Failed)!' "$log" | awk -F'[:,]' '{ failed += $2; passed += $4 } END { printf "%d passed, %d failed\n", passed, failed }'
+rm -f "$log"
+exit "$status"

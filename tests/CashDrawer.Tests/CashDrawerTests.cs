@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using QUAVONIX.Shell.CashDrawer;
+using QUAVONIX.Shell.CashDrawer.Constants;
+using Xunit;
+
+namespace CashDrawer.Tests
+{
+    /// <summary>
+    /// Needs the CUPS queue "Drawer" whose device is socket://127.0.0.1:9100 (the test script adds it).
+    /// </summary>
+    public class CashDrawerTests
+    {
+        private const string DrawerQueue = "Drawer";
+
+        /// <summary>
+        /// Listens on 127.0.0.1:9100, runs the action, and returns what one client sent.
+        /// </summary>
+        private static byte[] ReceiveOnPort9100(Action action)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 9100);
+            listener.Start();
+            try
+            {
+                var accept = listener.AcceptTcpClientAsync();
+                action();
+                Assert.True(accept.Wait(TimeSpan.FromSeconds(10)), "nothing connected to port 9100");
+                using (var client = accept.Result)
+                using (var received = new MemoryStream())
+                {
+                    client.GetStream().CopyTo(received);
+                    return received.ToArray();
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void DrawerProgramRunsToTheEnd()
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QUAVONIX.Shell.CashDrawer.exe");
+            var startInfo = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(startInfo))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("Hello World!", output);
+            }
+        }
+
+        [Fact]
+        public void ConfiguredNetworkDrawerSendsItsOpenSignal()
+        {
+            var config = CashDrawerIntegration.ConfigureCashDrawer("Network Printer Cash Drawer", DrawerQueue);
+            Assert.Equal("TCP:127.0.0.1", config.Port);
+
+            var received = ReceiveOnPort9100(() =>
+                Assert.True(CashDrawerIntegration.OpenCashDrawer(new[] { "16″ Cash Drawer" }, config).IsSuccessful));
+
+            Assert.Equal(new byte[] { 27, 112, 0, 25, 250 }, received);
+        }
+
+        [Fact]
+        public void PrinterNameOpensTheDrawerThroughThePrintersPort()
+        {
+            var received = ReceiveOnPort9100(() =>
+                Assert.True(CashDrawerIntegration.OpenCashDrawer(new[] { DrawerQueue }).IsSuccessful));
+
+            Assert.Equal(new byte[] { 7 }, received);
+        }
+
+        [Fact]
+        public void ConfigureCashDrawerResolvesModelAndPrinter()
+        {
+            var config = CashDrawerIntegration.ConfigureCashDrawer("APG Vasario Cash Drawer", DrawerQueue);
+            Assert.Equal("QUAVONIX.Shell.CashDrawer.Services.StarPrinterWithCashDrawer", config.InstanceType);
+            Assert.Equal("TCP:127.0.0.1", config.Port);
+
+            Assert.Equal("usbprn:No Such Printer", CashDrawerIntegration.ConfigureCashDrawer("16″ Cash Drawer", "No Such Printer").Port);
+            Assert.Null(CashDrawerIntegration.ConfigureCashDrawer("Unknown Drawer", DrawerQueue));
+        }
+
+        [Fact]
+        public void MissingNamesFailWithTheMessage()
+        {
+            var response = CashDrawerIntegration.OpenCashDrawer();
+            Assert.False(response.IsSuccessful);
+            Assert.False(string.IsNullOrEmpty(response.ErrorMessage));
+
+            // An unreachable drawer is not reported: only the call itself can fail.
+            Assert.True(CashDrawerIntegration.OpenCashDrawer(new[] { "No Such Printer" }).IsSuccessful);
+        }
+    }
+}
