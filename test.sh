@@ -16,6 +16,11 @@ if ! lpstat -r >/dev/null 2>&1; then
     mkdir -p /run/cups && /usr/sbin/cupsd && sleep 1
 fi
 lpadmin -p Drawer -E -v socket://127.0.0.1:9100 -m raw 2>/dev/null
+# A narrow receipt queue: Mono takes a queue's default paper from its PageSize option when that
+# names a paper kind, here the 3.875-inch Monarch envelope of the generic PostScript driver.
+lpadmin -p Receipt -E -v socket://127.0.0.1:9101 -m drv:///sample.drv/generic.ppd -o PageSize=EnvMonarch 2>/dev/null
+lpoptions -p Receipt -o PageSize=MonarchEnvelope >/dev/null
+cancel -a Drawer Receipt 2>/dev/null
 
 log=$(mktemp)
 xvfb-run -a dotnet test QUAVONIX.Shell.slnx 2>&1 | tee "$log"

@@ -1,9 +1,12 @@
 // Stand-in for WMI (System.Management), which Mono does not implement. It answers only the
 // Win32_Printer class, from the local CUPS queues that `lpstat -v` lists: Name is the queue name,
 // PortName the host of a socket:// device URI (otherwise the URI), and HorizontalResolution and
-// VerticalResolution the queue's default resolution where CUPS gives one, else null.
+// VerticalResolution the queue's default resolution where CUPS gives one, else null. The queues are
+// listed through Mono's PrinterSettings.InstalledPrinters, which also makes Mono reload each
+// printer's settings: it forgets a printer's default paper size after the first load otherwise.
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing.Printing;
 using System.Text.RegularExpressions;
 
 namespace System.Management
@@ -28,10 +31,10 @@ namespace System.Management
                 throw new NotSupportedException("Only Win32_Printer is answered: " + _query);
             }
             var printers = new List<ManagementObject>();
-            foreach (Match device in Regex.Matches(Run("lpstat", "-v"), @"^device for (\S+): (\S+)", RegexOptions.Multiline))
+            var devices = Run("lpstat", "-v");
+            foreach (string name in PrinterSettings.InstalledPrinters)
             {
-                var name = device.Groups[1].Value;
-                var uri = device.Groups[2].Value;
+                var uri = Regex.Match(devices, "^device for " + Regex.Escape(name) + @": (\S+)", RegexOptions.Multiline).Groups[1].Value;
                 var resolution = Regex.Match(Run("lpoptions", "-p " + name + " -l"), @"^Resolution/.*\*(\d+)(?:x(\d+))?dpi", RegexOptions.Multiline);
                 object dpiX = null, dpiY = null;
                 if (resolution.Success)

@@ -303,8 +303,10 @@ namespace QUAVONIX.Shell.Printers.Services
                 // PrintableArea.
                 PointF pdfSize = new PointF(image.Size.Width / args.Graphics.DpiX * 100f,
                     image.Size.Height / args.Graphics.DpiY * 100f);
-                pdfSize.X = (float) Math.Floor(args.PageSettings.PrintableArea.Width) / pdfSize.X;
-                pdfSize.Y = (float) Math.Floor(args.PageSettings.PrintableArea.Height) / pdfSize.Y;
+                // Mono leaves PrintableArea empty; there the page bounds, in the same unit, stand in.
+                var printableArea = args.PageSettings.PrintableArea.IsEmpty ? args.PageBounds : args.PageSettings.PrintableArea;
+                pdfSize.X = (float) Math.Floor(printableArea.Width) / pdfSize.X;
+                pdfSize.Y = (float) Math.Floor(printableArea.Height) / pdfSize.Y;
                 // Using the smaller ratio makes the whole image fit; e.g. a 300-wide area and a
                 // 600-wide image give 0.5.
                 float scale = Math.Min(pdfSize.X, pdfSize.Y);
