@@ -19,10 +19,10 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
     {
         protected const string DefaultEmvTerminalCapabilities = "E0F8C8";
         protected const string NoCvmEmvTerminalCapabilities = "E008C8";
-        protected const byte Ack = 6;
-        protected const byte Nak = 21;
-        protected const byte Stx = 2;
-        protected const byte Etx = 3;
+        protected const byte ACK = 6;
+        protected const byte NAK = 21;
+        protected const byte STX = 2;
+        protected const byte ETX = 3;
         protected const byte Fs = 28;
         protected const byte Gs = 29;
 
@@ -599,7 +599,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
                 PaymentType == PaymentType.Credit;
         }
 
-        protected void OnCancelEvent(CancelReasons reason, string comment)
+        protected void OnCancelEvent(CancelReasons reason, string comment = "")
         {
             if (null != OnCancel)
                 OnCancel(reason, comment);

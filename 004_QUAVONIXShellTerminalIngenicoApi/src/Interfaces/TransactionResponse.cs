@@ -8,6 +8,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces
         Approved = 1,
         Declined = 2,
         BadPin = 3,
-        UnableToGoOnline = 4
+        UnableToGoOnline = 4,
+        Offline = 5,
+        Failed = 6,
+        ClearScreenAndError = 7
     }
 }

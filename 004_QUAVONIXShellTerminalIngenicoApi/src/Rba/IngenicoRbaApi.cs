@@ -1644,11 +1644,6 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             }
         }
 
-        /// <summary>
-        /// Gets or sets the emv tags which were received from pinpad
-        /// </summary>
-        private List<Tuple<string, string, string>> Emv3302ReceivedTags { get; set; }
-
         #region Send command methods
 
         /// <summary>
@@ -2389,7 +2384,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             }
         }
 
-        public void SendEmvTransactionResponse(TransactionResponse tranResponse, string emvData)
+        public void SendEmvTransactionResponse(TransactionResponse tranResponse, string emvData = null)
         {
             // Split and credit returns get the plain response with no 33.04 message. The offline
             // step is always delayed 3 s.
