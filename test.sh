@@ -5,7 +5,7 @@ set -u
 cd "$(dirname "$0")"
 
 missing=""
-for package in mono-devel libgdiplus cups wkhtmltopdf xvfb; do
+for package in mono-devel libgdiplus cups wkhtmltopdf xvfb openssl; do
     dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
@@ -13,7 +13,8 @@ if [ -n "$missing" ]; then
 fi
 
 if ! lpstat -r >/dev/null 2>&1; then
-    mkdir -p /run/cups && /usr/sbin/cupsd && sleep 1
+    mkdir -p /run/cups && /usr/sbin/cupsd
+    for _ in 1 2 3 4 5 6 7 8 9 10; do lpstat -r >/dev/null 2>&1 && break; sleep 1; done
 fi
 lpadmin -p Drawer -E -v socket://127.0.0.1:9100 -m raw 2>/dev/null
 # A narrow receipt queue: Mono takes a queue's default paper from its PageSize option when that
