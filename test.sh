@@ -12,9 +12,10 @@ if [ -n "$missing" ]; then
     apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing || exit 1
 fi
 
-if ! lpstat -r >/dev/null 2>&1; then
+cups_running() { lpstat -r 2>/dev/null | grep -q "^scheduler is running"; }
+if ! cups_running; then
     mkdir -p /run/cups && /usr/sbin/cupsd
-    for _ in 1 2 3 4 5 6 7 8 9 10; do lpstat -r >/dev/null 2>&1 && break; sleep 1; done
+    for _ in 1 2 3 4 5 6 7 8 9 10; do cups_running && break; sleep 1; done
 fi
 lpadmin -p Drawer -E -v socket://127.0.0.1:9100 -m raw 2>/dev/null
 # A narrow receipt queue: Mono takes a queue's default paper from its PageSize option when that
