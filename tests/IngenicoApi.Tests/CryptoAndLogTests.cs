@@ -67,13 +67,17 @@ namespace IngenicoApi.Tests
             // The test configuration turns PINPADS_EVENT_LOG on and names the file.
             var logFile = "/tmp/pinpad-test.log";
             var marker = "marker " + Guid.NewGuid();
+            var lengthBefore = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
             using (var log = new PinPadActivityLog())
             {
                 log.WriteToEventLog(marker, false);
-                for (var i = 0; i < 50 && !(File.Exists(logFile) && File.ReadAllText(logFile).Contains(marker)); i++)
+                // The logger opens the file for itself alone, so it is only looked at, not read,
+                // until the message is in.
+                for (var i = 0; i < 50 && (!File.Exists(logFile) || new FileInfo(logFile).Length == lengthBefore); i++)
                 {
                     Thread.Sleep(100);
                 }
+                Thread.Sleep(200);
             }
             Assert.Contains(marker, File.ReadAllText(logFile));
         }
