@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
 using QUAVONIX.Shell.CashDrawer;
 using QUAVONIX.Shell.CashDrawer.Constants;
+using Tests.Shared;
 using Xunit;
 
 namespace CashDrawer.Tests
@@ -17,29 +15,9 @@ namespace CashDrawer.Tests
     {
         private const string DrawerQueue = "Drawer";
 
-        /// <summary>
-        /// Listens on 127.0.0.1:9100, runs the action, and returns what one client sent.
-        /// </summary>
         private static byte[] ReceiveOnPort9100(Action action)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 9100);
-            listener.Start();
-            try
-            {
-                var accept = listener.AcceptTcpClientAsync();
-                action();
-                Assert.True(accept.Wait(TimeSpan.FromSeconds(10)), "nothing connected to port 9100");
-                using (var client = accept.Result)
-                using (var received = new MemoryStream())
-                {
-                    client.GetStream().CopyTo(received);
-                    return received.ToArray();
-                }
-            }
-            finally
-            {
-                listener.Stop();
-            }
+            return TcpReceiver.Receive(9100, action, TimeSpan.FromSeconds(10));
         }
 
         [Fact]

@@ -4,11 +4,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using QUAVONIX.Shell.Printers;
 using QUAVONIX.Shell.Printers.Models;
+using Tests.Shared;
 using Xunit;
 
 namespace Printers.Tests
@@ -22,29 +21,15 @@ namespace Printers.Tests
         private const string Receipt = "Receipt";
 
         /// <summary>
-        /// Listens on 127.0.0.1:9101, runs the print call, and returns the job CUPS delivers.
+        /// Runs the print call and returns the job CUPS delivers to the queue's listener.
         /// </summary>
         private static string ReceiveJob(Func<PrintReceiptModel> print)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 9101);
-            listener.Start();
-            try
+            return Encoding.ASCII.GetString(TcpReceiver.Receive(9101, () =>
             {
-                var accept = listener.AcceptTcpClientAsync();
                 var result = print();
                 Assert.True(result.isSuccess, result.errorMessage);
-                Assert.True(accept.Wait(TimeSpan.FromSeconds(60)), "CUPS delivered no job");
-                using (var client = accept.Result)
-                using (var job = new MemoryStream())
-                {
-                    client.GetStream().CopyTo(job);
-                    return Encoding.ASCII.GetString(job.ToArray());
-                }
-            }
-            finally
-            {
-                listener.Stop();
-            }
+            }, TimeSpan.FromSeconds(60)));
         }
 
         private static string Base64Png()
