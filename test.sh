@@ -5,7 +5,7 @@ set -u
 cd "$(dirname "$0")"
 
 missing=""
-for package in mono-devel libgdiplus cups wkhtmltopdf xvfb openssl; do
+for package in mono-devel libgdiplus cups wkhtmltopdf xvfb xauth openssl; do
     dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
