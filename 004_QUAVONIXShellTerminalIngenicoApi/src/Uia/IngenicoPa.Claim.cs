@@ -19,49 +19,47 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         /// </summary>
         private static int Claim(CcoTypes type, bool subscribe)
         {
-            if (subscribe && Subscribed.Add(type))
-            {
-                switch (type)
-                {
-                    case CcoTypes.CcoTypeLineDisplay:
-                        LineDisplay.StatusUpdateEvent += OnLineDisplayStatusUpdated;
-                        LineDisplay.DirectIOEvent += OnLineDisplayDirectIo;
-                        LineDisplay.ErrorEvent += OnDeviceError;
-                        break;
-                    case CcoTypes.CcoTypeMsr:
-                        Msr.StatusUpdateEvent += OnMsrStatusUpdated;
-                        Msr.DataEvent += OnMsrDataRecieved;
-                        Msr.DirectIOEvent += OnMsrDirectIo;
-                        Msr.ErrorEvent += OnMsrErrorOccured;
-                        break;
-                    case CcoTypes.CcoTypePinPad:
-                        PinPad.StatusUpdateEvent += OnPinPadStatusUpdated;
-                        PinPad.DataEvent += OnPinPadDataRecieved;
-                        PinPad.DirectIOEvent += OnPinPadDirectIo;
-                        PinPad.ErrorEvent += OnPinPadErrorOccured;
-                        break;
-                    case CcoTypes.CcoTypeSigCap:
-                        SigCap.StatusUpdateEvent += OnSigCapStatusUpdated;
-                        SigCap.DataEvent += OnSigCapDataRecieved;
-                        SigCap.DirectIOEvent += OnSigCapDirectIo;
-                        SigCap.ErrorEvent += OnSigCapErrorOccured;
-                        break;
-                }
-            }
-
+            var hook = subscribe && Subscribed.Add(type);
             int result;
             switch (type)
             {
                 case CcoTypes.CcoTypeLineDisplay:
+                    if (hook)
+                    {
+                        LineDisplay.StatusUpdateEvent += OnLineDisplayStatusUpdated;
+                        LineDisplay.DirectIOEvent += OnLineDisplayDirectIo;
+                        LineDisplay.ErrorEvent += OnDeviceError;
+                    }
                     result = LineDisplay.ClaimDevice(ClaimTimeout);
                     break;
                 case CcoTypes.CcoTypeMsr:
+                    if (hook)
+                    {
+                        Msr.StatusUpdateEvent += OnMsrStatusUpdated;
+                        Msr.DataEvent += OnMsrDataRecieved;
+                        Msr.DirectIOEvent += OnMsrDirectIo;
+                        Msr.ErrorEvent += OnMsrErrorOccured;
+                    }
                     result = Msr.ClaimDevice(ClaimTimeout);
                     break;
                 case CcoTypes.CcoTypePinPad:
+                    if (hook)
+                    {
+                        PinPad.StatusUpdateEvent += OnPinPadStatusUpdated;
+                        PinPad.DataEvent += OnPinPadDataRecieved;
+                        PinPad.DirectIOEvent += OnPinPadDirectIo;
+                        PinPad.ErrorEvent += OnPinPadErrorOccured;
+                    }
                     result = PinPad.ClaimDevice(ClaimTimeout);
                     break;
                 case CcoTypes.CcoTypeSigCap:
+                    if (hook)
+                    {
+                        SigCap.StatusUpdateEvent += OnSigCapStatusUpdated;
+                        SigCap.DataEvent += OnSigCapDataRecieved;
+                        SigCap.DirectIOEvent += OnSigCapDirectIo;
+                        SigCap.ErrorEvent += OnSigCapErrorOccured;
+                    }
                     result = SigCap.ClaimDevice(ClaimTimeout);
                     break;
                 default:
