@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Text;
+using QUAVONIX.Shell.Terminal.IngenicoApi;
 using QUAVONIX.Shell.Terminal.IngenicoApi.IngenicoECR;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Utils;
@@ -34,6 +34,12 @@ namespace IngenicoApi.Tests
 
             // Without lengths from the values, the given length is written.
             Assert.Equal("9F390180", TlvUtils.FormatTlv(new[] { Tuple.Create("9F39", "01", "80") }, false));
+
+            // An ASCII field from the terminal goes in as the hex of its bytes.
+            var fields = IngenicoApiBase.ParseEmvTags("T50:0B:aVISA CREDIT\u001cT9F02:06:h000000001000");
+            var read = TlvUtils.ParseTlv(TlvUtils.FormatTlv(fields, false));
+            Assert.Equal(Tuple.Create("50", "0B", "5649534120435245444954"), read[0]);
+            Assert.Equal(Tuple.Create("9F02", "06", "000000001000"), read[1]);
         }
 
         [Fact]
@@ -67,26 +73,21 @@ namespace IngenicoApi.Tests
             Assert.Equal("E0F8C8", capability.Tags);
         }
 
-        private static string Encode(int x, int y)
-        {
-            var value = (x << 9) | y;
-            return new string(new[] { (char)(0x20 + (value >> 12)), (char)(0x20 + ((value >> 6) & 0x3F)), (char)(0x20 + (value & 0x3F)) });
-        }
-
         [Fact]
         public void DecodedSignatureGivesAnImageOfTheAskedSize()
         {
-            var ascii = new StringBuilder();
-            ascii.Append(Encode(10, 10)).Append(Encode(200, 60)).Append(Encode(400, 20)).Append('p').Append(Encode(50, 100)).Append(Encode(60, 110));
-
-            var png = Signature.Decode3ByteAsciiSignature(ascii.ToString()).GetNormalizedImage(540, 100);
+            // A stroke from (100,50) right by 10 three times, then one from (100,60) moving by (-10,+3).
+            var png = Signature.Decode3ByteAsciiSignature("`,&B! 0! 0! 0p`,'D^ Sp").GetNormalizedImage(401, 131);
 
             using (var image = (Bitmap)new ImageConverter().ConvertFrom(png))
             {
-                Assert.Equal(new Size(540, 100), image.Size);
-                // The first point lands in the top left corner.
-                Assert.NotEqual(Color.White.ToArgb(), image.GetPixel(0, 0).ToArgb());
-                Assert.Equal(Color.White.ToArgb(), image.GetPixel(539, 99).ToArgb());
+                Assert.Equal(new Size(401, 131), image.Size);
+                // Ten pixels a unit: the first stroke runs along the top from x 100 to 400, the
+                // second from (100,100) to (0,130).
+                Assert.NotEqual(Color.White.ToArgb(), image.GetPixel(250, 0).ToArgb());
+                Assert.NotEqual(Color.White.ToArgb(), image.GetPixel(50, 115).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), image.GetPixel(50, 0).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), image.GetPixel(250, 65).ToArgb());
             }
             Assert.Null(Signature.Decode3ByteAsciiSignature("").GetNormalizedImage(10, 10));
         }

@@ -21,34 +21,48 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Utils
         private readonly List<List<Point>> _strokes = new List<List<Point>>();
 
         /// <summary>
-        /// In the 3-byte ASCII format each point is three characters from 0x20 to 0x5F, each
-        /// carrying six bits (the character less 0x20): the 18 bits hold X in the high nine bits
-        /// and Y in the low nine. A pen lift ends the stroke, and other characters are skipped.
+        /// In the 3-byte ASCII format a coordinate group is three characters from 0x20 to 0x5F,
+        /// each carrying six bits (the character less 0x20), b0, b1, b2: X is (b0 &lt;&lt; 3) with
+        /// the bits 3-5 of b2 and Y is (b1 &lt;&lt; 3) with the bits 0-2 of b2, nine bits each.
+        /// A character from 0x60 to 0x6F starts a stroke at the absolute point of the group that
+        /// follows, its low four bits giving the high bits of X (bits 2-3) and Y (bits 0-1). Any
+        /// other group is a move by signed nine-bit steps from the last point. A pen lift ends
+        /// the stroke, and other characters are skipped.
         /// </summary>
         public static Signature Decode3ByteAsciiSignature(string ascii)
         {
             var signature = new Signature();
             var stroke = new List<Point>();
-            var bits = new List<int>();
-            foreach (var c in ascii)
+            var last = Point.Empty;
+            for (var i = 0; i < ascii.Length; i++)
             {
+                var c = ascii[i];
                 if (c == PenUp)
                 {
                     signature.EndStroke(ref stroke);
-                    bits.Clear();
                     continue;
                 }
-                if (c < 0x20 || c > 0x5F)
+                var start = c >= 0x60 && c <= 0x6F;
+                if (start)
+                {
+                    signature.EndStroke(ref stroke);
+                    i++;
+                }
+                else if (c < 0x20 || c > 0x5F)
                 {
                     continue;
                 }
-                bits.Add(c - 0x20);
-                if (bits.Count == 3)
-                {
-                    var value = (bits[0] << 12) | (bits[1] << 6) | bits[2];
-                    stroke.Add(new Point(value >> 9, value & 0x1FF));
-                    bits.Clear();
-                }
+                if (i + 3 > ascii.Length)
+                    break;
+                int b0 = ascii[i] - 0x20, b1 = ascii[i + 1] - 0x20, b2 = ascii[i + 2] - 0x20;
+                var x = (b0 << 3) | ((b2 >> 3) & 7);
+                var y = (b1 << 3) | (b2 & 7);
+                i += 2;
+                if (start)
+                    last = new Point(((c - 0x60) & 0x0C) << 7 | x, ((c - 0x60) & 0x03) << 9 | y);
+                else
+                    last.Offset(x < 0x100 ? x : x - 0x200, y < 0x100 ? y : y - 0x200);
+                stroke.Add(last);
             }
             signature.EndStroke(ref stroke);
             return signature;

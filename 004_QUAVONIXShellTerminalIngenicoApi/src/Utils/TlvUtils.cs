@@ -7,7 +7,7 @@ using System.Text;
 namespace QUAVONIX.Shell.Terminal.IngenicoApi.Utils
 {
     /// <summary>
-    /// EMV tags as tuples of (tag, length in hex, value in hex), and their BER-TLV hex form.
+    /// EMV tags as tuples of (tag, length in hex, value in hex or ASCII), and their BER-TLV hex form.
     /// </summary>
     public static class TlvUtils
     {
@@ -22,7 +22,13 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Utils
             foreach (var tag in tags)
             {
                 var value = tag.Item3 ?? string.Empty;
-                var length = lengthFromValue ? value.Length / 2 : int.Parse(tag.Item2, NumberStyles.HexNumber);
+                // The terminal sends some tags as ASCII: a value as many characters long as its
+                // given length, or not an even run of hex digits, goes in as its ASCII bytes.
+                var ascii = value.Length % 2 != 0 || !value.All(Uri.IsHexDigit)
+                    || int.TryParse(tag.Item2, NumberStyles.HexNumber, null, out var given) && given > 0 && given == value.Length;
+                if (ascii)
+                    value = string.Concat(Encoding.ASCII.GetBytes(value).Select(b => b.ToString("X2")));
+                var length = lengthFromValue || ascii ? value.Length / 2 : int.Parse(tag.Item2, NumberStyles.HexNumber);
                 tlv.Append(tag.Item1);
                 if (length > 0xFF)
                 {

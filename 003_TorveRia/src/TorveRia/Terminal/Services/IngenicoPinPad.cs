@@ -619,7 +619,7 @@ namespace TorveRia.Terminal.Services
             ClearError();
             // Reset before starting, so PollStatus waits for a status from this payment.
             _statusEvent.Reset();
-            _ingenicoEcr.StartPayment(paymentType, transactionType, amount, _config.IsEmvEnabled, _config.IsPinBypassedAllowed, _sendConfig);
+            _ingenicoEcr.StartPayment(paymentType, transactionType, amount, _config.IsEmvEnabled, _config.IsEmvCardsAllowed, _sendConfig);
             _sendConfig = false;
         }
 
