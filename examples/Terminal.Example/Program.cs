@@ -1,17 +1,20 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using QUAVONIX.Shell.Terminal;
+using QUAVONIX.Shell.Terminal.IngenicoApi;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces;
+using QUAVONIX.Shell.Terminal.IngenicoApi.Uia;
 using TorveRia.Terminal.Contracts;
 using TorveRia.Terminal.Models;
 
 namespace Terminal.Example
 {
     /// <summary>
-    /// http URL [METHOD [DATA]] | tcp HOST PORT MESSAGE | pay COMPORT|usb AMOUNT
+    /// http URL [METHOD [DATA]] | tcp HOST PORT MESSAGE | pay COMPORT|usb AMOUNT | uia PROFILE AMOUNT
     /// </summary>
     internal static class Program
     {
@@ -35,7 +38,28 @@ namespace Terminal.Example
                     return 1;
                 return Print(TerminalIntegration.PollStatus(60));
             }
-            Console.WriteLine("usage: http URL [METHOD [DATA]] | tcp HOST PORT MESSAGE | pay COMPORT|usb AMOUNT");
+            if (command == "uia" && args.Length == 3)
+            {
+                var api = new IngenicoUiaApi(
+                    (swipe, pin, ksi, deviceId, counter, contactless, emv, emvData, taKeyId, taBlock, pinBypassed) => Console.WriteLine($"card: emv={emv} contactless={contactless}"),
+                    (reason, comment) => Console.WriteLine($"cancel: {reason} {comment}"),
+                    (image, bigImage) => Console.WriteLine($"signature: {image?.Length} bytes"),
+                    (status, text) => Console.WriteLine($"status: {status} {text}"),
+                    new PinPadActivityLog());
+                // The host's RSA public key (PEM) and signature keys, for the key injection.
+                IngenicoPa.PublicKey = Environment.GetEnvironmentVariable("PINPAD_PUBLIC_KEY") ?? "";
+                IngenicoPa.SigKeys = (Environment.GetEnvironmentVariable("PINPAD_SIG_KEYS") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                IngenicoPa.OnSubscribe = api.IngePaSubscribe;
+                var code = IngenicoPa.Ready(args[1]);
+                Console.WriteLine($"ready={code} {IngenicoPa.Status(code, args[1])}");
+                if (code != IngenicoPa.EReady)
+                    return 1;
+                var amount = decimal.Parse(args[2], CultureInfo.InvariantCulture);
+                api.StartPayment(PaymentType.Credit, TransactionType.Sale, amount, true, true, false);
+                Console.WriteLine($"payment={api.PaymentType} amount={amount}");
+                return 0;
+            }
+            Console.WriteLine("usage: http URL [METHOD [DATA]] | tcp HOST PORT MESSAGE | pay COMPORT|usb AMOUNT | uia PROFILE AMOUNT");
             return 2;
         }
 

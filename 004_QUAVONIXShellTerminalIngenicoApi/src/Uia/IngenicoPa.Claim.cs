@@ -11,7 +11,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         private const int BinaryConversionNone = 0;
         private const int BinaryConversionNibble = 1;
 
-        private static readonly HashSet<CcoTypes> Subscribed = new HashSet<CcoTypes>();
+        private static readonly HashSet<CcoTypes> _subscribed = new HashSet<CcoTypes>();
 
         /// <summary>
         /// Claims the device within ClaimTimeout and sets its binary conversion. With subscribe,
@@ -19,7 +19,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         /// </summary>
         private static int Claim(CcoTypes type, bool subscribe)
         {
-            var hook = subscribe && Subscribed.Add(type);
+            var hook = subscribe && _subscribed.Add(type);
             int result;
             switch (type)
             {
