@@ -323,10 +323,20 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         {
             _logger.WriteToEventLog("(cc#12) COMPort_OnDataReceived", false);
             // Reads only what is buffered at this moment; a message may span several events, so
-            // the caller must reassemble it.
-            var bytesToRead = _comPort.BytesToRead;
-            var data = new byte[bytesToRead];
-            _comPort.Read(data, 0, bytesToRead);
+            // the caller must reassemble it. The event's own port is read, since Close may clear
+            // the field meanwhile, and a port closed meanwhile ends the event quietly.
+            var port = (SerialPort)sender;
+            byte[] data;
+            try
+            {
+                var bytesToRead = port.BytesToRead;
+                data = new byte[bytesToRead];
+                port.Read(data, 0, bytesToRead);
+            }
+            catch (InvalidOperationException)
+            {
+                return;
+            }
             _onDataReceived?.Invoke(data);
         }
     }

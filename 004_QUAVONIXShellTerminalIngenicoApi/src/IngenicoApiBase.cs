@@ -86,8 +86,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         protected string TransactionNumber;
 
         /// <summary>
-        /// Filled once by the static constructor and then only read. It is keyed by the account
-        /// digits taken from Track2; a hit replaces the PIN block passed to ParsePinBlock.
+        /// Filled once by the static constructor of a Debug build and then only read. It is keyed by
+        /// the account digits taken from Track2; a hit replaces the PIN block passed to ParsePinBlock.
         /// </summary>
         private static readonly Dictionary<string, string> _pinData;
         protected static int[] AuthResEmvTags = { 0x8A, 0x71, 0x72, 0x91, 0x9F36 };
@@ -100,10 +100,13 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         static IngenicoApiBase()
         {
             _pinData = new Dictionary<string, string>();
+#if DEBUG
             try
             {
-                // The file is looked for next to the first module of this assembly. If the
-                // directory name is null, Path.Combine falls back to a relative "PinData.txt".
+                // Only a Debug build reads the file, so a released build always keeps the card's
+                // own PIN block. The file is looked for next to the first module of this
+                // assembly. If the directory name is null, Path.Combine falls back to a relative
+                // "PinData.txt".
                 var pinDataFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) ?? string.Empty, "PinData.txt");
                 if (File.Exists(pinDataFile))
                 {
@@ -125,6 +128,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
                 // off.
                 _pinData.Clear();
             }
+#endif
         }
 
         protected IngenicoApiBase()
@@ -324,8 +328,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
 
         protected void ParsePinBlock(string pinBlock)
         { 
-            // When the account number is found in PinData.txt, the stored block replaces the
-            // card's block before the length check below.
+            // When the account number is found in PinData.txt (read by a Debug build only), the
+            // stored block replaces the card's block before the length check below.
             if ((_pinData.Count > 0) && (Track2 != null))
             {
                 var secondSeparatorIndex = Track2.IndexOf('=');

@@ -21,6 +21,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         /// </summary>
         private short _writePinPadOperationLog = -1;
         private static bool _theFirstRun = true;
+        private static readonly object FileLock = new object();
 
         public PinPadActivityLog()
         {
@@ -32,6 +33,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
                 _logQueue = new Queue<string>();
                 _queueThread = new Thread(QueueChecker)
                                {
+                                   IsBackground = true,
                                    CurrentCulture = Thread.CurrentThread.CurrentCulture,
                                    CurrentUICulture =  Thread.CurrentThread.CurrentUICulture
                                };
@@ -99,16 +101,28 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         {
             WriteToEventLog("Logger is shutting down!");
 
-            // Gives the consumer a brief chance to write the shutdown message before the queue is
-            // cleared.
-            Thread.Sleep(10);
-            if (_logQueue != null) 
-                _logQueue.Clear();
+            // Logging is turned off, so the consumer leaves its loop; once it has, what it left in
+            // the queue is written here, the shutdown message last.
+            _writePinPadOperationLog = 0;
             if (_queueThread != null)
             {
-                _queueThread.Abort();
+                if (_queueThread.IsAlive)
+                    _queueThread.Join();
                 _queueThread = null;
             }
+            if (_logQueue != null)
+                lock (_logQueue)
+                {
+                    try
+                    {
+                        while (_logQueue.Count != 0)
+                            WriteToFile(_logQueue.Dequeue());
+                    }
+                    catch
+                    {
+                        _logQueue.Clear();
+                    }
+                }
         }
         public void WriteToEventLog(string text)
         {
@@ -134,7 +148,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
                 text = text + "\n" + GetStack();
             }
 
-            _logQueue.Enqueue(text);
+            lock (_logQueue)
+                _logQueue.Enqueue(text);
         }
 
         private static string GetStack()
@@ -148,25 +163,36 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
 
         private void QueueChecker()
         {
-            // The loop runs while the setting stays on. It stops only through Close, which aborts
-            // the thread.
+            // The loop runs while the setting stays on. It stops only through Close, which turns
+            // the setting off.
             while (WritePiPadOperationLog)
             {
                 Thread.Sleep(100);
-                if (_logQueue.Count != 0)
+                string data = null;
+                lock (_logQueue)
+                    if (_logQueue.Count != 0)
+                        data = _logQueue.Peek();
+                if (data != null)
                 {
-                    // Peek comes before Dequeue, so a failed write throws on this thread and
-                    // leaves the message in the queue.
-                    var data = _logQueue.Peek();
-                    WriteToFile(data);
-                    _logQueue.Dequeue();
+                    // Peek comes before Dequeue, so a failed write leaves the message in the queue
+                    // for the next pass.
+                    try
+                    {
+                        WriteToFile(data);
+                    }
+                    catch
+                    {
+                        continue;
+                    }
+                    lock (_logQueue)
+                        _logQueue.Dequeue();
                 }
             }
         }
 
         private void WriteToFile(string text)
         {
-            lock(new object())
+            lock(FileLock)
             {
                 FileStream fs = null;
                 StreamWriter sw = null;

@@ -44,6 +44,10 @@ namespace CashDrawer.Tests
                 Assert.True(CashDrawerIntegration.OpenCashDrawer(new[] { "16″ Cash Drawer" }, config).IsSuccessful));
 
             Assert.Equal(new byte[] { 27, 112, 0, 25, 250 }, received);
+
+            // Without printer names the preset drawer is opened all the same.
+            received = ReceiveOnPort9100(() => Assert.True(CashDrawerIntegration.OpenCashDrawer(null, config).IsSuccessful));
+            Assert.Equal(new byte[] { 27, 112, 0, 25, 250 }, received);
         }
 
         [Fact]
@@ -67,13 +71,15 @@ namespace CashDrawer.Tests
         }
 
         [Fact]
-        public void MissingNamesFailWithTheMessage()
+        public void UnreachableNetworkDrawerFailsWithTheMessage()
         {
-            var response = CashDrawerIntegration.OpenCashDrawer();
+            // Nothing listens on port 9100 here.
+            var config = CashDrawerIntegration.ConfigureCashDrawer("Network Printer Cash Drawer", DrawerQueue);
+            var response = CashDrawerIntegration.OpenCashDrawer(new[] { "16″ Cash Drawer" }, config);
             Assert.False(response.IsSuccessful);
             Assert.False(string.IsNullOrEmpty(response.ErrorMessage));
 
-            // An unreachable drawer is not reported: only the call itself can fail.
+            // StarIO's own port errors end the open quietly.
             Assert.True(CashDrawerIntegration.OpenCashDrawer(new[] { "No Such Printer" }).IsSuccessful);
         }
     }

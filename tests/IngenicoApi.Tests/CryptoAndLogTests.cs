@@ -80,6 +80,20 @@ namespace IngenicoApi.Tests
                 Thread.Sleep(200);
             }
             Assert.Contains(marker, File.ReadAllText(logFile));
+
+            // While the log's path cannot be written, the messages wait in the queue, and closing
+            // writes them all, the shutdown message last.
+            using (var logger = new PinPadActivityLog())
+            {
+                File.Delete(logFile);
+                Directory.CreateDirectory(logFile);
+                logger.WriteToEventLog(marker + " one", false);
+                logger.WriteToEventLog(marker + " two", false);
+                Thread.Sleep(300);
+                Directory.Delete(logFile);
+            }
+            var written = File.ReadAllText(logFile);
+            Assert.Matches(marker + " one[\\s\\S]*" + marker + " two[\\s\\S]*Logger is shutting down!", written);
         }
     }
 }

@@ -72,6 +72,10 @@ namespace IngenicoApi.Tests
             Assert.False(_terminal.Connect());
             Assert.False(_terminal.IsPortOpen);
 
+            // The failed connect keeps the caller's events and the wait handles for a later one.
+            _terminal.OnAc2Received(Message("T8A:02:h3030", "D1003:01:aE", "D1010:05:aCRPRE"));
+            Assert.Equal(CancelReasons.CardRemoved, Assert.Single(_cancels));
+
             using (var usb = new IngenicoRbaIsc250(delegate { }, delegate { }, delegate { }, delegate { }, 0x0B00, 0x0074, _logger))
             {
                 Assert.False(usb.Connect());

@@ -78,6 +78,17 @@ namespace IngenicoApi.Tests
             var dataEvent = (DataEventHandler)typeof(OposDevice).GetField("DataEvent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(IngenicoPa.Msr);
             dataEvent(0);
             Assert.Equal(CancelReasons.UnexpectedData, Assert.Single(_cancels));
+
+            // Debit needs track 2: a debit card whose tracks cannot be read is refused, swiped or
+            // inserted.
+            _api.PaymentType = PaymentType.Debit;
+            dataEvent(1);
+            Assert.Equal(new[] { CancelReasons.UnexpectedData, CancelReasons.UnexpectedData }, _cancels.ToArray());
+            var directIoEvent = (DirectIOEventHandler)typeof(OposDevice).GetField("DirectIOEvent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(IngenicoPa.Msr);
+            var firstGenerateAc = 2;
+            var chipData = "\x1CTFF21:08:hAAAAAAAA\x1C";
+            directIoEvent(103, ref firstGenerateAc, ref chipData);
+            Assert.Equal(2, _cancels.Count);
         }
 
         [Fact]

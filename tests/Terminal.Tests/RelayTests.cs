@@ -70,8 +70,10 @@ namespace Terminal.Tests
                     var count = stream.Read(request, 0, request.Length);
                     stream.Write(Encoding.ASCII.GetBytes("108\x04"), 0, 4);
                     Thread.Sleep(300);
-                    var reply = Encoding.ASCII.GetBytes("reply to " + Encoding.ASCII.GetString(request, 0, count));
-                    stream.Write(reply, 0, reply.Length);
+                    // The reply comes in two pieces, a moment apart.
+                    stream.Write(Encoding.ASCII.GetBytes("reply to "), 0, 9);
+                    Thread.Sleep(200);
+                    stream.Write(request, 0, count);
                     Thread.Sleep(300);
                 }
             });
@@ -85,6 +87,19 @@ namespace Terminal.Tests
 
             // Nothing listens there now.
             Assert.False(TerminalIntegration.SendToPinPad("127.0.0.1", port, "ping").IsSuccessful);
+
+            // A pad that sends only the wait chunk and hangs up ends the call with no reply.
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("108\x04"), 0, 4);
+            });
+            var call = Task.Run(() => TerminalIntegration.SendToPinPad("127.0.0.1", port, "ping"));
+            Assert.True(call.Wait(TimeSpan.FromSeconds(10)), "the relay kept waiting");
+            listener.Stop();
+            Assert.False(call.Result.IsSuccessful);
         }
     }
 }

@@ -45,12 +45,15 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                 }
                 if (isM_SModel)
                 {
-                    // With a null or empty array this indexing throws, and the catch below turns
-                    // that into an unsuccessful response.
-                    var  configDrawer_MS = ConfigureCashDrawer(MS_Cash_Drower, printerNames[0]);
-                    // The M-S result is discarded, so only the 16″ attempt decides the returned
-                    // response.
-                    OpenCashDrawerMethod(new string[] { MS_Cash_Drower }, configDrawer_MS);
+                    // The M-S drawer needs a printer name; without one only the 16″ drawer is
+                    // opened, with the given configDrawer if there is one.
+                    if (printerNames != null && printerNames.Length > 0)
+                    {
+                        var  configDrawer_MS = ConfigureCashDrawer(MS_Cash_Drower, printerNames[0]);
+                        // The M-S result is discarded, so only the 16″ attempt decides the
+                        // returned response.
+                        OpenCashDrawerMethod(new string[] { MS_Cash_Drower }, configDrawer_MS);
+                    }
                     printerNames = new string[] { Cash_Drower };
                 }
                 return OpenCashDrawerMethod(printerNames, configDrawer);
@@ -62,13 +65,14 @@ namespace QUAVONIX.Shell.CashDrawer.Services
         }
         /// <summary>
         /// Opens every configured drawer whose name matches a name in the array. Reports success
-        /// even when no name matched or an Open call failed.
+        /// even when no name matched, and the last error when an Open call failed.
         /// </summary>
         private CashDrawerResponse OpenCashDrawerMethod(string[] printerNames = null, ConfigDrawerRes configDrawer = null)
         {
             try
             {
                 var cashDrawerDescriptions = DrawersConfig.GetConfig();
+                string openError = null;
                 // The APG Vasario model shares the 16″ drawer's configuration entry, so its name
                 // is rewritten in the caller's array.
                 if (printerNames != null && printerNames.Length > 0 &&   printerNames[0] == APG_Vasario_Cash_Drawer)
@@ -91,9 +95,8 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                         var cashDrawer = Activator.CreateInstance(Type.GetType(((configDrawer != null) ? configDrawer.InstanceType : drawerDescription.InstanceType))) as ICashDrawer;
                         if (cashDrawer == null)
                         {
-                            // A type that does not implement ICashDrawer yields null, and the
-                            // caller then sees a null response.
-                            return null;
+                            // A type that does not implement ICashDrawer is reported as a failure.
+                            return new CashDrawerResponse() { IsSuccessful = false, ErrorMessage = "Not a cash drawer type: " + ((configDrawer != null) ? configDrawer.InstanceType : drawerDescription.InstanceType) };
                         }
                        
                         if (configDrawer == null)
@@ -124,12 +127,12 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                         }
                         try
                         {
-                            // Open failures are swallowed so one faulty drawer does not stop the
-                            // others from being tried.
+                            // An Open failure is kept for the response, so one faulty drawer does
+                            // not stop the others from being tried.
                             cashDrawer?.Open();
                         }
-                        catch
-                        { }
+                        catch (Exception ex)
+                        { openError = ex.Message; }
                         // With a preset config, only the first matching entry per name is opened.
                         if (configDrawer !=null)
                         {
@@ -138,7 +141,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                     }
 
                 }
-                return new CashDrawerResponse() { IsSuccessful = true };
+                return new CashDrawerResponse() { IsSuccessful = openError == null, ErrorMessage = openError };
             }
             catch (Exception ex)
             {

@@ -162,8 +162,11 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                 case "2":
                     port.StopBits = StopBits.Two;
                     break;
-                // SerialPort rejects StopBits.None, so any value other than "1" or "2" makes this
-                // assignment throw.
+                case "1.5":
+                    port.StopBits = StopBits.OnePointFive;
+                    break;
+                // SerialPort rejects StopBits.None, so any value other than "1", "1.5" or "2" makes
+                // this assignment throw.
                 default:
                     port.StopBits = StopBits.None;
                     break;
@@ -199,7 +202,8 @@ namespace QUAVONIX.Shell.CashDrawer.Services
             {
                 using (FileStream port = new FileStream(handler, FileAccess.ReadWrite))
                 {
-                    port.WriteTimeout = PortWriteTimeout;
+                    if (port.CanTimeout)
+                        port.WriteTimeout = PortWriteTimeout;
                     var d = GetSignalsFromString(_cashDrawerDescription.OpenSignal);
                     port.Write(d, 0, d.Length);
                 }

@@ -55,9 +55,10 @@ namespace QUAVONIX.Shell.CashDrawer.Services
         /// </summary>
         public void Open()
         {
+            Socket socket = null;
             try
             {
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.NoDelay = true;
 
                 IPAddress ipAddress;
@@ -77,9 +78,10 @@ namespace QUAVONIX.Shell.CashDrawer.Services
 
                 socket.Close();
             }
-            catch
+            finally
             {
-              
+                // Closed on every path; a failed connect or send reaches the caller.
+                socket?.Close();
             }
         }
 

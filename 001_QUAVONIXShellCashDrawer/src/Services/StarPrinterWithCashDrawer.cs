@@ -156,6 +156,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                     catch (PortException)
                     {
                         Factory.I.ReleasePort(_sPort);
+                        _sPort = null;
                         return;
                     }
 
@@ -163,6 +164,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                     if (tmp == total)
                     {
                         Factory.I.ReleasePort(_sPort);
+                        _sPort = null;
                         return;
                     }
                 }
@@ -180,12 +182,12 @@ namespace QUAVONIX.Shell.CashDrawer.Services
             // The numeric arguments are Win32 values: 3 for access is GENERIC_READ|GENERIC_WRITE,
             // 3 for sharing is read|write, and 3 for creation is OPEN_EXISTING.
             IntPtr phFile = CreateFileA(_portName, 3, 3, pIn, 3, 0, pIn);
-            // Only a last-error value of zero is taken as success; the handle itself is not
-            // checked.
+            // Success is judged by the handle: the last-error value read through a separate call
+            // is not reliable. The FileStream owns the handle and closes it.
             uint err = GetLastError();
 
             // Checking if can write to lpt1
-            if (err == 0)
+            if (phFile != new IntPtr(-1))
             {
                 // Creating a filestream object to write the data
                 FileStream lOutFile = new FileStream(phFile, FileAccess.ReadWrite, true, 1024, false);

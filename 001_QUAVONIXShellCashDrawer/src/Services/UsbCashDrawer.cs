@@ -54,9 +54,8 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                 return;
             }
 
+            // The handle belongs to the driver, which frees it on release.
             UsbCashDrawerPInvoke.ReleaseDrawerHandle(_drawerHandler);
-            // After the driver releases the handle, it is also freed with FreeHGlobal.
-            Marshal.FreeHGlobal(_drawerHandler);
             _drawerHandler = IntPtr.Zero;
         }
         

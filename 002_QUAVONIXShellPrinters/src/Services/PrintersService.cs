@@ -7,6 +7,7 @@ using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Text;
 using QUAVONIX.Shell.Printers.Interfaces;
 using QUAVONIX.Shell.Printers.Models;
@@ -19,7 +20,7 @@ namespace QUAVONIX.Shell.Printers.Services
     {
         /// <summary>
         /// One instance is shared by every call, and PrintPDFReceipt sets and clears its
-        /// PrinterName per job, so concurrent PDF prints would overwrite each other's target.
+        /// PrinterName per job, so PDF prints run one at a time.
         /// </summary>
         private readonly PdfPrint _pdfPrint = new PdfPrint("YOUR_LICENSEE_NAME", "YOUR_LICENSE_KEY")
         {
@@ -190,11 +191,12 @@ namespace QUAVONIX.Shell.Printers.Services
             Image image;
             using (var ms = new MemoryStream(new HtmlConverter().FromHtmlString(html, 1024, ImageFormat.Jpg, 100)))
             {
-                // The Bitmap is built inside the using block, while the stream is still open.
+                // The Bitmap is built and printed inside the using block, while the stream is
+                // still open, and disposed after.
                 image = new Bitmap(ms);
+                using (image)
+                    return Print(image, printerName);
             }
-
-            return Print(image, printerName);
         }
 
         public PrintReceiptModel PrintImage(string receiptDataBase64, string printerName)
@@ -236,11 +238,14 @@ namespace QUAVONIX.Shell.Printers.Services
             var base64data = receiptDataBase64.Replace("data:image/png;base64,","");
             using(var ms = new MemoryStream(Convert.FromBase64String(base64data)))
             {
+                // Printed while the stream is still open, as the image needs it.
                 image = Image.FromStream(ms);
+                using (image)
+                    return Print(image, printerName);
             }
-            return Print(image, printerName);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public PrintReceiptModel PrintPDFReceipt(byte[] pdf, string printerName = null)
         {
             _pdfPrint.PrinterName = printerName;
@@ -334,6 +339,10 @@ namespace QUAVONIX.Shell.Printers.Services
                     isSuccess = false,
                     errorMessage = e.Message
                 };
+            }
+            finally
+            {
+                printDocument.Dispose();
             }
         }
     }

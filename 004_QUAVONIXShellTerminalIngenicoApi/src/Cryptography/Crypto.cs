@@ -10,6 +10,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Cryptography
     {
         private static RSACryptoServiceProvider _rsaPub;
         private static RSACryptoServiceProvider _rsaPriv;
+        private static readonly object KeysLock = new object();
 
         /// <summary>
         /// The key pair is static and loaded only on the first construction; keys passed to later
@@ -17,12 +18,15 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Cryptography
         /// </summary>
         public Crypto(string privateKey,string publicKey)
         {
-            if (_rsaPub == null)
+            lock (KeysLock)
             {
-                var publicKeyStr = publicKey;
-                var privateKeyStr = privateKey;
-                _rsaPub = OpenSslKey.DecodePemPubKey(publicKeyStr);
-                _rsaPriv = OpenSslKey.DecodePem8Key(privateKeyStr);
+                if (_rsaPub == null)
+                {
+                    var publicKeyStr = publicKey;
+                    var privateKeyStr = privateKey;
+                    _rsaPub = OpenSslKey.DecodePemPubKey(publicKeyStr);
+                    _rsaPriv = OpenSslKey.DecodePem8Key(privateKeyStr);
+                }
             }
         }
 
@@ -83,13 +87,14 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Cryptography
         }
 
         /// <summary>
-        /// Writes the public key and the full private key as XML; failures are only written to the
-        /// console, and a partial file may be left behind.
+        /// Writes the public key and the full private key as XML; a failure is written to the
+        /// console and thrown again, and a partial file may be left behind.
         /// </summary>
         public static void GenerateKeys(string publicKeyFileName, string privateKeyFileName)
         {
             StreamWriter publicKeyFile = null;
             StreamWriter privateKeyFile = null;
+            RSACryptoServiceProvider rsa = null;
 
             try
             {
@@ -100,7 +105,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Cryptography
                     KeyNumber = 1
                 };
 
-                var rsa = new RSACryptoServiceProvider(cspp);
+                rsa = new RSACryptoServiceProvider(cspp);
                 var publicKeyText = rsa.ToXmlString(false);
                 publicKeyFile = File.CreateText(publicKeyFileName);
                 publicKeyFile.Write(publicKeyText);
@@ -113,11 +118,13 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Cryptography
             {
                 Console.WriteLine("Exception generating a new key pair! More info:");
                 Console.WriteLine(ex.Message);
+                throw;
             }
             finally
             {
                 publicKeyFile?.Close();
                 privateKeyFile?.Close();
+                rsa?.Dispose();
             }
         }
     }

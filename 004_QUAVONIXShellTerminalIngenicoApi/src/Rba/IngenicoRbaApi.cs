@@ -255,6 +255,25 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         public void Dispose()
         {
             Disconnect();
+            if (ResponseWaitHandle != null)
+            {
+                ResponseWaitHandle.Dispose();
+                ResponseWaitHandle = null;
+            }
+
+            if (_onlineWaitHandle != null)
+            {
+                _onlineWaitHandle.Dispose();
+                _onlineWaitHandle = null;
+            }
+
+            if (_queueWaitHandle != null)
+            {
+                _queueWaitHandle.Dispose();
+                _queueWaitHandle = null;
+            }
+
+            ClearEvents();
             GC.SuppressFinalize(this);
         }
 
@@ -316,7 +335,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             data.Add(02); // STX
             data.AddRange(Encoding.ASCII.GetBytes("15.8")); // Command: Clear to "" All 4 Lines on Text Screen
             data.Add(03); // ETX
-            var command = AddLrc(data.ToArray());
+            var command = data.ToArray();
             AddCommandToQueue(command);
         }
 
@@ -327,7 +346,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             data.AddRange(Encoding.ASCII.GetBytes("28.9000104"));
             data.AddRange(Encoding.ASCII.GetBytes(text));
             data.Add(03);
-            var command = AddLrc(data.ToArray());
+            var command = data.ToArray();
             AddCommandToQueue(command);
         }
 
@@ -380,7 +399,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             data.AddRange(Encoding.ASCII.GetBytes(idnIndex)); // Command: IDN-index
             data.Add(28); // Field Separator
             data.Add(03); // ETX
-            var command = AddLrc(data.ToArray());
+            var command = data.ToArray();
             AddCommandToQueue(command);
         }
 
@@ -396,7 +415,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             data.AddRange(Encoding.ASCII.GetBytes(idnValue)); // Command: IDN-value
             data.Add(28); // Field Separator
             data.Add(03); // ETX
-            var command = AddLrc(data.ToArray());
+            var command = data.ToArray();
             AddCommandToQueue(command);
         }
 
@@ -406,7 +425,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             data.Add(02); // STX
             data.AddRange(Encoding.ASCII.GetBytes("97.")); // Command: Reboot
             data.Add(03); // ETX
-            var command = AddLrc(data.ToArray());
+            var command = data.ToArray();
             AddCommandToQueue(command);
         }
 
@@ -444,7 +463,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             // becomes FF 25, and 0xFF becomes FF FF.
             data.AddRange(Get8BitEncodedFile(bytes));
             data.Add(03); // ETX
-            var command = AddLrc(data.ToArray());
+            var command = data.ToArray();
             AddCommandToQueue(command);
         }
 
@@ -513,28 +532,10 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                     }
                 }
 
-                if (ResponseWaitHandle != null)
-                {
-                    ResponseWaitHandle.Dispose();
-                    ResponseWaitHandle = null;
-                }
-
-                if (_onlineWaitHandle != null)
-                {
-                    _onlineWaitHandle.Dispose();
-                    _onlineWaitHandle = null;
-                }
-
-                if (_queueWaitHandle != null)
-                {
-                    _queueWaitHandle.Dispose();
-                    _queueWaitHandle = null;
-                }
-
-                // Handles and the port are set to null as they are released, so repeated calls
-                // (finalizer after Dispose or after Connect failure) skip them.
+                // The port is set to null as it is released, so repeated calls (finalizer after
+                // Dispose or after Connect failure) skip it. The wait handles and the caller's
+                // events stay for a later Connect; Dispose releases them.
                 ClearState();
-                ClearEvents();
                 Logger.WriteToEventLog("(ecr#6) Disconnect 2");
             }
             catch (Exception e)
@@ -1377,7 +1378,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                         // codes marked in the inline comment. Example: "1F..." gives 0x1F.
                         var byte0tag57 = int.Parse(list57[0].Item3.Substring(0, 2), NumberStyles.HexNumber);
                         var b1tag57 = byte0tag57 & 0x3F;
-                        if (((b1tag57 & 0x1F) == 0x1F) || ((b1tag57 & 0x1F) == 0x02)) // no cvm required or signature required
+                        if (((b1tag57 & 0x1F) == 0x1F) || ((b1tag57 & 0x1F) == 0x1E)) // no cvm required or signature required
                         {
                             IsPinBypassed = true;
                         }
@@ -2362,8 +2363,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             //          NNNNNNNNNNNN should be the amount in ascii zero filled
 
             var approved = (tranResponse == TransactionResponse.Approved);
-            // The field order here forms the response layout: status, serial, unit, transaction
-            // number, A? or N?, reserved digits, date as yyMMdd, then text and FS.
+            // The field order here forms the response layout: the 50. code, status, serial, unit,
+            // transaction number, A? or N?, reserved digits, date as yyMMdd, then text and FS.
+            cmd.Append(AuthCommand.ToString(ShortCommandFormat, CultureInfo.InvariantCulture));  //50. Authorization response
             cmd.Append('0');  //Confirmation Status ERC 1
             cmd.Append(TerminalSerialNumber);  //MAC
             cmd.Append('0');  //Normal termination unit number ERC 2 is ( [0to9][AtoZ] )
@@ -2491,7 +2493,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             SendClearDisplay();
             Logger.WriteToEventLog("(ecr#24) SendSSNInputRequest");
             // LongCommandFormat keeps all 8 decimals, so the id goes out as "21.00010205".
-            AddCommandToQueue(SsnInputRequest.ToString(LongCommandFormat) + "input.K3Z");
+            AddCommandToQueue(SsnInputRequest.ToString(LongCommandFormat, CultureInfo.InvariantCulture) + "input.K3Z");
         }
 
         public void SendStopSignatureCaptureProcess()

@@ -534,11 +534,19 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
             int p1 = 1;
             string p2 = fPath;
-            // The MSR is released and the temporary file is deleted whether or not the upload
-            // succeeded. The temporary directory itself is left in place.
-            var res = _msr.DirectIO(145, ref p1, ref p2);
-            Release(CcoTypes.CcoTypeMsr);
-            File.Delete(fPath);
+            // The MSR is released and the temporary file and its directory are deleted whether or
+            // not the upload succeeded.
+            int res;
+            try
+            {
+                res = _msr.DirectIO(145, ref p1, ref p2);
+            }
+            finally
+            {
+                Release(CcoTypes.CcoTypeMsr);
+                File.Delete(fPath);
+                Directory.Delete(tempDir);
+            }
             if (res != 0) return ECannotUploadEmvConfig;
 
             // After a successful upload the MSR is closed and UploadingEmvConfig is returned

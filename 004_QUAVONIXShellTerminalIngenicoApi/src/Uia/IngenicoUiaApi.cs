@@ -324,8 +324,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             {
                 Track1 = string.Empty;
                 // Debit proceeds on track 2 and the PIN, so a missing track 1 is still counted as
-                // ready.
-                if (PaymentType == PaymentType.Debit)
+                // ready when track 2 is.
+                if (PaymentType == PaymentType.Debit && Track2IsReady)
                     Track1IsReady = true;
             }
             return Track1IsReady;
@@ -464,9 +464,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
                 _logger.WriteToEventLog(ex.ToString());
             }
 
-            // Track 2 is preferred, and track 1 is consulted only when track 2 fails. For debit,
-            // CheckTrack1 reports ready even without track 1, so a debit read never fails at this
-            // point.
+            // Track 2 is preferred, and track 1 is consulted only when track 2 fails. Debit needs
+            // track 2, so a debit read fails here without it.
             if (!CheckTrack2())
             {
                 _logger.WriteToEventLog("Bad track 2");
@@ -848,10 +847,10 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             var lineDisp = "N"; // Display Line 2: (L)Over Line2 with local currency // Display Line 2: (N)Nothing, EMV host deals with line 2 message display // Message to Display: (M)Make a selection on PIN Pad";
             const int mp = 0; //Offline Messages:0 = Normal Flow,  Mandatory Programming = 0,  if not needed to be used then set to 0
             const string msgN = "000"; // Offline Messages: 0 = Normal Flow, Mandatory Programming = 0, if not needed to be used then set to 0
-            // The amount goes out in cents, with the fraction truncated by the int cast: 12.345
-            // becomes "1234". No zero padding is applied here, and amounts above int.MaxValue
-            // cents overflow.
-            var amt = ((int)(amount * 100)).ToString(); //Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed // Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed
+            // The amount goes out in cents, with the fraction truncated by the int cast and zero
+            // padded to 8 digits: 12.345 becomes "00001234". Amounts above int.MaxValue cents
+            // overflow.
+            var amt = ((int)(amount * 100)).ToString("D8"); //Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed // Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed
 
             // Layout is FS, status, line-2 mode, the mp digit, amount, FS, message number. The
             // device reads these fields by position, so the order must not change.

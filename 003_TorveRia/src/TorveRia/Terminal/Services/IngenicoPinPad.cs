@@ -299,7 +299,8 @@ namespace TorveRia.Terminal.Services
 
         private void SetStatus(object status)
         {
-            Status = status;
+            lock (_statusEvent)
+                Status = status;
             _statusEvent.Set();
         }
 
@@ -317,7 +318,8 @@ namespace TorveRia.Terminal.Services
             ImageConverter converter = new ImageConverter();
             img = (Image)converter.ConvertFrom(imageByteArray);
 
-            return Convert.ToBase64String(ImageToByteArray(img));
+            using (img)
+                return Convert.ToBase64String(ImageToByteArray(img));
         }
 
         private byte[] ImageToByteArray(Image imageIn)
@@ -630,10 +632,13 @@ namespace TorveRia.Terminal.Services
                 return;
             }
 
-            // On timeout with no status, reports "Wait"; this write does not signal the event.
-            if (!_statusEvent.WaitOne(timeoutInSeconds * 1000) && Status == null)
+            // On timeout with no status, reports "Wait"; this write does not signal the event. The
+            // lock keeps a status that arrives meanwhile from being overwritten.
+            if (!_statusEvent.WaitOne(timeoutInSeconds * 1000))
             {
-                Status = new ErrorStatus { Code = "Wait" };
+                lock (_statusEvent)
+                    if (Status == null)
+                        Status = new ErrorStatus { Code = "Wait" };
             }
         }
 

@@ -6,8 +6,8 @@ using System.Text;
 namespace QUAVONIX.Shell.Terminal.Services
 {
     /// <summary>
-    /// Raw TCP relay: writes the ASCII message once and collects the reply until no more data is
-    /// waiting.
+    /// Raw TCP relay: writes the ASCII message once and collects the reply until no more data
+    /// comes within half a second, or the pad closes the connection.
     /// </summary>
     public class MonerisPinPad : IPinPad
     {
@@ -15,7 +15,7 @@ namespace QUAVONIX.Shell.Terminal.Services
         {
             try
             {
-                byte[] sendBytes = Encoding.ASCII.GetBytes(message);
+                byte[] sendBytes = Encoding.ASCII.GetBytes(message ?? string.Empty);
 
                 using (TcpClient client = new TcpClient(host, port))
                 {
@@ -34,9 +34,11 @@ namespace QUAVONIX.Shell.Terminal.Services
                             String str = String.Empty;
                             do
                             {
-                                // If a read returns 0 bytes, str keeps the previous chunk and
-                                // would be appended again.
+                                // A read of 0 bytes means the pad closed the connection, so
+                                // nothing more will come.
                                 bytesRead = stream.Read(bytes, 0, bytes.Length);
+                                if (bytesRead == 0)
+                                    break;
 
                                 if (0 < bytesRead)
                                 {
@@ -51,7 +53,7 @@ namespace QUAVONIX.Shell.Terminal.Services
                                     myCompleteMessage.AppendFormat("{0}", str);
                                 }
 
-                            } while (stream.DataAvailable || str == "108\x04");
+                            } while (client.Client.Poll(500000, SelectMode.SelectRead) || str == "108\x04");
 
                             result = myCompleteMessage.ToString();
                         }
