@@ -92,11 +92,12 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                         // The type name in the given configDrawer overrides the one in the JSON
                         // entry; Type.GetType needs an assembly-qualified name for types outside
                         // this assembly.
-                        var cashDrawer = Activator.CreateInstance(Type.GetType(((configDrawer != null) ? configDrawer.InstanceType : drawerDescription.InstanceType))) as ICashDrawer;
+                        var instanceType = (configDrawer != null) ? configDrawer.InstanceType : drawerDescription.InstanceType;
+                        var cashDrawer = Activator.CreateInstance(Type.GetType(instanceType)) as ICashDrawer;
                         if (cashDrawer == null)
                         {
                             // A type that does not implement ICashDrawer is reported as a failure.
-                            return new CashDrawerResponse() { IsSuccessful = false, ErrorMessage = "Not a cash drawer type: " + ((configDrawer != null) ? configDrawer.InstanceType : drawerDescription.InstanceType) };
+                            return new CashDrawerResponse() { IsSuccessful = false, ErrorMessage = "Not a cash drawer type: " + instanceType };
                         }
                        
                         if (configDrawer == null)

@@ -34,15 +34,17 @@ namespace QUAVONIX.Shell.Terminal.Services
                             String str = String.Empty;
                             do
                             {
-                                // A read of 0 bytes means the pad closed the connection, so
-                                // nothing more will come.
                                 bytesRead = stream.Read(bytes, 0, bytes.Length);
-                                if (bytesRead == 0)
-                                    break;
 
                                 if (0 < bytesRead)
                                 {
                                     str = Encoding.ASCII.GetString(bytes, 0, bytesRead);
+                                }
+                                else
+                                {
+                                    // A read of 0 bytes means the pad closed the connection, so
+                                    // nothing more will come.
+                                    break;
                                 }
 
                                 // A chunk equal to "108\x04" is not added to the reply, and the
