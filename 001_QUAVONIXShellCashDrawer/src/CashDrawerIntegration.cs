@@ -28,9 +28,9 @@ namespace QUAVONIX.Shell.CashDrawer
         /// <summary>
         /// Returns null when the model name matches no configured drawer.
         /// </summary>
-        public static ConfigDrawerRes ConfigureCashDrawer(string chacheDrowModel, string printerName)
+        public static ConfigDrawerRes ConfigureCashDrawer(string cashDrawerModel, string printerName)
         {
-            return cashDrawerInteraction.ConfigureCashDrawer(chacheDrowModel, printerName);
+            return cashDrawerInteraction.ConfigureCashDrawer(cashDrawerModel, printerName);
         }
     }
 }

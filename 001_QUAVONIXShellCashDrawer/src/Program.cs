@@ -1,5 +1,3 @@
-using QUAVONIX.Shell.CashDrawer.Services;
-
 namespace QUAVONIX.Shell.CashDrawer
 {
     class Program
@@ -9,7 +7,7 @@ namespace QUAVONIX.Shell.CashDrawer
         /// </summary>
         static void Main(string[] args)
         {
-            var isSucceed = CashDrawerIntegration.OpenCashDrawer(new string[] { "Star TSP100 Tear Bar (TSP113)", "Reliance" });
+            CashDrawerIntegration.OpenCashDrawer(new string[] { "Star TSP100 Tear Bar (TSP113)", "Reliance" });
 
             System.Console.WriteLine("Hello World!");
         }

@@ -16,6 +16,6 @@ namespace QUAVONIX.Shell.CashDrawer.Interfaces
         /// <summary>
         /// The first argument is a drawer model name from the configuration, not a printer name.
         /// </summary>
-        ConfigDrawerRes ConfigureCashDrawer(string chacheDrowModel, string printerName);
+        ConfigDrawerRes ConfigureCashDrawer(string cashDrawerModel, string printerName);
     }
 }

@@ -16,7 +16,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
 
             if (printerNames != null && printerNames.Length > 0)
             {
-                if (printerNames[0] == "APG Vasario Cash Drawer" || printerNames[0] == "16″ Cash Drawer" || printerNames[0] == "M-S Cash Drawer")
+                if (printerNames[0] == APG_Vasario_Cash_Drawer || printerNames[0] == Cash_Drawer || printerNames[0] == MS_Cash_Drawer)
                     return true;
             }
             return false;
@@ -40,7 +40,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                     {
                         // Resolves the 16″ drawer's type and port for the given printer; the
                         // result is null if no configuration entry matches.
-                        configDrawer = ConfigureCashDrawer(Cash_Drower, printerNames[0]);
+                        configDrawer = ConfigureCashDrawer(Cash_Drawer, printerNames[0]);
                     }
                 }
                 if (isM_SModel)
@@ -49,12 +49,12 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                     // opened, with the given configDrawer if there is one.
                     if (printerNames != null && printerNames.Length > 0)
                     {
-                        var  configDrawer_MS = ConfigureCashDrawer(MS_Cash_Drower, printerNames[0]);
+                        var  configDrawer_MS = ConfigureCashDrawer(MS_Cash_Drawer, printerNames[0]);
                         // The M-S result is discarded, so only the 16″ attempt decides the
                         // returned response.
-                        OpenCashDrawerMethod(new string[] { MS_Cash_Drower }, configDrawer_MS);
+                        OpenCashDrawerMethod(new string[] { MS_Cash_Drawer }, configDrawer_MS);
                     }
-                    printerNames = new string[] { Cash_Drower };
+                    printerNames = new string[] { Cash_Drawer };
                 }
                 return OpenCashDrawerMethod(printerNames, configDrawer);
             }
@@ -77,7 +77,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                 // is rewritten in the caller's array.
                 if (printerNames != null && printerNames.Length > 0 &&   printerNames[0] == APG_Vasario_Cash_Drawer)
                 {
-                    printerNames[0] = Cash_Drower;
+                    printerNames[0] = Cash_Drawer;
                 }
 
                 // A null array reaching this loop throws, and the catch reports it as a failure.
@@ -150,24 +150,24 @@ namespace QUAVONIX.Shell.CashDrawer.Services
             }
         }
 
-        private const string Cash_Drower = "16″ Cash Drawer";
-        private const string MS_Cash_Drower = "M-S Cash Drawer";
+        private const string Cash_Drawer = "16″ Cash Drawer";
+        private const string MS_Cash_Drawer = "M-S Cash Drawer";
         private const string APG_Vasario_Cash_Drawer = "APG Vasario Cash Drawer";
         /// <summary>
         /// Creates a throwaway drawer of the configured type only to resolve the printer's port.
         /// Returns null when no entry has this name.
         /// </summary>
-        public ConfigDrawerRes ConfigureCashDrawer(string chacheDrowModel, string printerName)
+        public ConfigDrawerRes ConfigureCashDrawer(string cashDrawerModel, string printerName)
         {
-            if (chacheDrowModel == APG_Vasario_Cash_Drawer)
+            if (cashDrawerModel == APG_Vasario_Cash_Drawer)
             {
-                chacheDrowModel = Cash_Drower;
+                cashDrawerModel = Cash_Drawer;
             }
             var cashDrawerDescriptions = DrawersConfig.GetConfig();
             foreach (var drawerDescription in cashDrawerDescriptions.CashDrawers)
             {
                
-                    if (drawerDescription.Name == chacheDrowModel)
+                    if (drawerDescription.Name == cashDrawerModel)
                     {
                     var cashDrawer = Activator.CreateInstance(Type.GetType(drawerDescription.InstanceType)) as ICashDrawer;
                     if (cashDrawer == null)

@@ -75,8 +75,6 @@ namespace QUAVONIX.Shell.CashDrawer.Services
                 var b = GetSignalsFromString(_cashDrawerDescription.OpenSignal);
 
                 socket.Send(b);
-
-                socket.Close();
             }
             finally
             {

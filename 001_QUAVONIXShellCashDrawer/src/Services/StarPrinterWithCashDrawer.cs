@@ -24,7 +24,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
 
         private string _portName;
 
-        #region Signitures
+        #region Signatures
 
         /// <summary>
         /// Create the file to write
@@ -39,13 +39,6 @@ namespace QUAVONIX.Shell.CashDrawer.Services
         /// <returns>An open handle to the specified file</returns>
         [DllImport("Kernel32.dll", EntryPoint = "CreateFileA")]
         private static extern IntPtr CreateFileA([MarshalAs(UnmanagedType.LPStr)] string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
-
-        /// <summary>
-        /// Retrieves the error on unsuccesfful call
-        /// </summary>
-        /// <returns>Error code</returns>
-        [DllImport("Kernel32.dll", EntryPoint = "GetLastError")]
-        private static extern uint GetLastError();
 
         #endregion
 
@@ -182,9 +175,7 @@ namespace QUAVONIX.Shell.CashDrawer.Services
             // The numeric arguments are Win32 values: 3 for access is GENERIC_READ|GENERIC_WRITE,
             // 3 for sharing is read|write, and 3 for creation is OPEN_EXISTING.
             IntPtr phFile = CreateFileA(_portName, 3, 3, pIn, 3, 0, pIn);
-            // Success is judged by the handle: the last-error value read through a separate call
-            // is not reliable. The FileStream owns the handle and closes it.
-            uint err = GetLastError();
+            // Success is judged by the handle. The FileStream owns the handle and closes it.
 
             // Checking if can write to lpt1
             if (phFile != new IntPtr(-1))
