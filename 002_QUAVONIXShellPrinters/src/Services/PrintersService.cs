@@ -188,13 +188,11 @@ namespace QUAVONIX.Shell.Printers.Services
             // quality 100.
             byte[] receiptData = Convert.FromBase64String(receiptDataBase64);
             string html = Encoding.UTF8.GetString(receiptData);
-            Image image;
             using (var ms = new MemoryStream(new HtmlConverter().FromHtmlString(html, 1024, ImageFormat.Jpg, 100)))
             {
                 // The Bitmap is built and printed inside the using block, while the stream is
                 // still open, and disposed after.
-                image = new Bitmap(ms);
-                using (image)
+                using (var image = new Bitmap(ms))
                     return Print(image, printerName);
             }
         }
@@ -232,15 +230,13 @@ namespace QUAVONIX.Shell.Printers.Services
                 }
             }
             
-            Image image;
             // Strips only a PNG data-URL prefix; other data-URL prefixes are left in place and
             // make the base64 decode fail.
             var base64data = receiptDataBase64.Replace("data:image/png;base64,","");
             using(var ms = new MemoryStream(Convert.FromBase64String(base64data)))
             {
                 // Printed while the stream is still open, as the image needs it.
-                image = Image.FromStream(ms);
-                using (image)
+                using (var image = Image.FromStream(ms))
                     return Print(image, printerName);
             }
         }
