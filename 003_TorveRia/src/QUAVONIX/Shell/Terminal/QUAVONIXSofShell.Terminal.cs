@@ -19,7 +19,7 @@ namespace QUAVONIX.Shell.Terminal
     {
         private static IPinPad _pinPad = new MonerisPinPad();
         private static IIngenicoPinPad _ingenicoPinPad = new IngenicoPinPad();
-        private static IHTTPPinPad _hTTPPinPad = new HTTPPinPad();
+        private static IHTTPPinPad _httpPinPad = new HTTPPinPad();
 
         /// <summary>
         /// Exceptions from the HTTP relay are caught here and returned as an unsuccessful response
@@ -29,9 +29,9 @@ namespace QUAVONIX.Shell.Terminal
         {
             try
             {
-                var resturnValue = _hTTPPinPad.Request(host, httpMethod, data);
+                var returnValue = _httpPinPad.Request(host, httpMethod, data);
                 // An empty body counts as failure even when the HTTP call itself completed.
-                return new PinPadResponse { IsSuccessful = !string.IsNullOrEmpty(resturnValue), Response = resturnValue };
+                return new PinPadResponse { IsSuccessful = !string.IsNullOrEmpty(returnValue), Response = returnValue };
             }
             catch (Exception e)
             {
@@ -45,8 +45,8 @@ namespace QUAVONIX.Shell.Terminal
         /// </summary>
         public static PinPadResponse SendToPinPad(string host, int port, string data = null)
         {
-            var resturnValue = _pinPad.Request(host, port, data);
-            return new PinPadResponse { IsSuccessful = !string.IsNullOrEmpty(resturnValue), Response = resturnValue };
+            var returnValue = _pinPad.Request(host, port, data);
+            return new PinPadResponse { IsSuccessful = !string.IsNullOrEmpty(returnValue), Response = returnValue };
         }
 
         public static StatusResponse ConfigurePinPad(PinPadConfig config)

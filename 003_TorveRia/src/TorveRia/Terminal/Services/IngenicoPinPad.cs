@@ -1,5 +1,6 @@
 using QUAVONIX.Shell.Terminal.Interfaces;
 using QUAVONIX.Shell.Terminal.IngenicoApi;
+using QUAVONIX.Shell.Terminal.IngenicoApi.IngenicoECR;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Rba;
 using QUAVONIX.Shell.Terminal.Models;
@@ -13,7 +14,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Utils = QUAVONIX.Shell.Terminal.IngenicoApi.IngenicoECR.CardDetection;
 
 namespace TorveRia.Terminal.Services
 {
@@ -27,7 +27,7 @@ namespace TorveRia.Terminal.Services
         const string ComParity = "None";
         const float ComStopBits = 1;
         const int ComDataBits = 8;
-        const int ComReadWriteReadTimeout = 10;
+        const int ComWriteReadTimeout = 10;
         /// <summary>
         /// USB vendor and product IDs used to find the iSC250.
         /// </summary>
@@ -94,7 +94,7 @@ namespace TorveRia.Terminal.Services
 
             if (_config.IsComPort)
             {
-                _ingenicoEcr = new IngenicoRbaIPP320(_config.ComPortName, OnCardDataReceived, OnCancel, OnDeviceStatusChange, ComBaudRate, ComParity, ComStopBits, ComDataBits, ComReadWriteReadTimeout, _logger);
+                _ingenicoEcr = new IngenicoRbaIPP320(_config.ComPortName, OnCardDataReceived, OnCancel, OnDeviceStatusChange, ComBaudRate, ComParity, ComStopBits, ComDataBits, ComWriteReadTimeout, _logger);
             }
             else
             {
@@ -246,7 +246,7 @@ namespace TorveRia.Terminal.Services
         private void OnEmvFallback(string accountNumber, out bool cancel)
         {
             cancel = false;
-            var brand = Utils.DetectCardType(accountNumber);
+            var brand = CardDetection.DetectCardType(accountNumber);
 
             if (_config != null && _config.EmvFallbackEnabledBrands != null)
             {
@@ -314,11 +314,8 @@ namespace TorveRia.Terminal.Services
         /// </summary>
         private string GetSignatureBase64String(byte[] imageByteArray)
         {
-            Image img = null;
             ImageConverter converter = new ImageConverter();
-            img = (Image)converter.ConvertFrom(imageByteArray);
-
-            using (img)
+            using (var img = (Image)converter.ConvertFrom(imageByteArray))
                 return Convert.ToBase64String(ImageToByteArray(img));
         }
 
@@ -469,7 +466,7 @@ namespace TorveRia.Terminal.Services
                 return null;
             }
 
-            var cardType = Utils.DetectCardType(cardNumber);
+            var cardType = CardDetection.DetectCardType(cardNumber);
 
             var cardResponse = new CardResponse
             {
