@@ -80,7 +80,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         /// <summary>
         /// Set DisplayCustomForm
         /// </summary>
-        public const int DisplayCustomForm = ResetCommand + 14; //  24 Command
+        public const int DisplayCustomForm = 24;
 
         /// <summary>
         /// Set return type of transaction
@@ -638,10 +638,10 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             while (Port != null && Port.IsOpen)
             {
                 
-                // The loop ticks every ResetCommand (10) milliseconds, and every counter below is
+                // The loop ticks every 10 milliseconds, and every counter below is
                 // in ticks. Example: 100 ticks is about one second, 500 is about 5 s and 5000 is
                 // about 50 s.
-                Thread.Sleep(ResetCommand);
+                Thread.Sleep(10);
                 // This is the same lock that OnDataReceived takes, so sending a queued command and
                 // handling an ACK or NAK never overlap.
                 lock (_deviceIsReadyLock)
@@ -1604,7 +1604,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                 }
                 else if (variableID == 408) // PIN Block received
                 {
-                    ParsePinBlock(scommand.Substring(StatusCommand));
+                    ParsePinBlock(scommand.Substring(11));
                     if (CheckPinValues())
                     {
                         ProcessCardData();
@@ -1622,12 +1622,12 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                     if (SignatureBlocks != null)
                         SignatureBlocks.Clear();
                     short samount;
-                    if (short.TryParse(scommand.Substring(StatusCommand), out samount))
+                    if (short.TryParse(scommand.Substring(11), out samount))
                     {
                         AmountOfSignatureBlocks = samount;
-                        // More than ResetCommand (10) blocks is treated as none, so variables
+                        // More than 10 blocks is treated as none, so variables
                         // 700–709 are the only ones requested.
-                        if (AmountOfSignatureBlocks > ResetCommand)
+                        if (AmountOfSignatureBlocks > 10)
                             AmountOfSignatureBlocks = 0;
                     }
                     ProcessSignature();
@@ -2483,7 +2483,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         public void SendDisplayCustomFormRequest(string formName)
         {
             Logger.WriteToEventLog("(ecr#24) SendDisplayCustomFormRequest");
-            // DisplayCustomForm is ResetCommand + 14 = 24, sent as "24." followed by the form name
+            // DisplayCustomForm is 24, sent as "24." followed by the form name
             // in upper case.
             AddCommandToQueue(DisplayCustomForm.ToString(ShortCommandFormat) + formName.ToUpper());
         }
