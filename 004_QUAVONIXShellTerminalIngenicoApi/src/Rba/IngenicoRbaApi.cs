@@ -332,9 +332,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         public void ClearTextLines()
         {
             var data = new List<byte>();
-            data.Add(02); // STX
+            data.Add(STX);
             data.AddRange(Encoding.ASCII.GetBytes("15.8")); // Command: Clear to "" All 4 Lines on Text Screen
-            data.Add(03); // ETX
+            data.Add(ETX);
             var command = data.ToArray();
             AddCommandToQueue(command);
         }
@@ -342,10 +342,10 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         public void AddTextLine(string text)
         {
             var data = new List<byte>();
-            data.Add(02); // STX
+            data.Add(STX);
             data.AddRange(Encoding.ASCII.GetBytes("28.9000104"));
             data.AddRange(Encoding.ASCII.GetBytes(text));
-            data.Add(03);
+            data.Add(ETX);
             var command = data.ToArray();
             AddCommandToQueue(command);
         }
@@ -392,13 +392,13 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private void ReadConfigParam(string idnGroup, string idnIndex)
         {
             var data = new List<byte>();
-            data.Add(02); // STX
+            data.Add(STX);
             data.AddRange(Encoding.ASCII.GetBytes("61.")); // Command: Read a Configuration Parameter
             data.AddRange(Encoding.ASCII.GetBytes(idnGroup)); // Command: IDN-group
-            data.Add(29); // Group Separator
+            data.Add(Gs);
             data.AddRange(Encoding.ASCII.GetBytes(idnIndex)); // Command: IDN-index
-            data.Add(28); // Field Separator
-            data.Add(03); // ETX
+            data.Add(Fs);
+            data.Add(ETX);
             var command = data.ToArray();
             AddCommandToQueue(command);
         }
@@ -406,15 +406,15 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private void WriteConfigParam(string idnGroup, string idnIndex, string idnValue)
         {
             var data = new List<byte>();
-            data.Add(02); // STX
+            data.Add(STX);
             data.AddRange(Encoding.ASCII.GetBytes("60.")); // Command: Write a Configuration Parameter
             data.AddRange(Encoding.ASCII.GetBytes(idnGroup)); // Command: IDN-group
-            data.Add(29); // Group Separator
+            data.Add(Gs);
             data.AddRange(Encoding.ASCII.GetBytes(idnIndex)); // Command: IDN-index
-            data.Add(29); // Group Separator
+            data.Add(Gs);
             data.AddRange(Encoding.ASCII.GetBytes(idnValue)); // Command: IDN-value
-            data.Add(28); // Field Separator
-            data.Add(03); // ETX
+            data.Add(Fs);
+            data.Add(ETX);
             var command = data.ToArray();
             AddCommandToQueue(command);
         }
@@ -422,9 +422,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private void Reboot()
         {
             var data = new List<byte>();
-            data.Add(02); // STX
+            data.Add(STX);
             data.AddRange(Encoding.ASCII.GetBytes("97.")); // Command: Reboot
-            data.Add(03); // ETX
+            data.Add(ETX);
             var command = data.ToArray();
             AddCommandToQueue(command);
         }
@@ -432,7 +432,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private void WriteFile(bool firstPacket, bool lastPacket, string fileName, byte[] bytes)
         {
             var data = new List<byte>();
-            data.Add(02); // STX
+            data.Add(STX);
             data.AddRange(Encoding.ASCII.GetBytes("62.")); // Command: Save File
             // Packet position flag: 0 is the only packet, 1 is first, 2 is middle and 3 is last.
             if (firstPacket & lastPacket)
@@ -458,11 +458,11 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             data.Add(0);
             data.Add(0);
             data.AddRange(Encoding.ASCII.GetBytes(fileName));
-            data.Add(28);
+            data.Add(Fs);
             // Payload bytes are escaped so control bytes never reach the wire raw. Example: 0x05
             // becomes FF 25, and 0xFF becomes FF FF.
             data.AddRange(Get8BitEncodedFile(bytes));
-            data.Add(03); // ETX
+            data.Add(ETX);
             var command = data.ToArray();
             AddCommandToQueue(command);
         }
@@ -1062,7 +1062,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
 
                 if (ta.Length >= 4)
                 {
-                    TAKeyId = ta[3].Split((char)0x1C)[0];
+                    TAKeyId = ta[3].Split((char)Fs)[0];
                     if (TAKeyId == "12345678901")
                     {
                         TAKeyId = "66257982464"; //very bad hack but it works
@@ -1173,7 +1173,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             // Check Card Read Status
             if (scommand.StartsWith("19."))
             {
-                var dataa = scommand.Split((char)0x1C);
+                var dataa = scommand.Split((char)Fs);
                 if (dataa.Length < 3)
                 {
                     return;
@@ -1266,7 +1266,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                 ChipError = false;
                 EmvToMsrFallback = false;
                 PosEntryMode = "";
-                var emvTags = scommand.Split(new[] { (char)0x1C }, StringSplitOptions.RemoveEmptyEntries);
+                var emvTags = scommand.Split(new[] { (char)Fs }, StringSplitOptions.RemoveEmptyEntries);
                 // Each field is keyed by the text before the first ':', and the value is the third
                 // ':' part or "". Duplicate keys throw from ToDictionary.
                 var emvTagsDict = emvTags.ToDictionary(s => s.Split(':')[0], s => s.Split(':').Length > 2 ? s.Split(':')[2] : "");
@@ -1354,7 +1354,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                 {
                     return;
                 }
-                var tags = ParseEmvTags(scommand.Split(new[] { (char)0x1C }, StringSplitOptions.RemoveEmptyEntries), false);
+                var tags = ParseEmvTags(scommand.Split(new[] { (char)Fs }, StringSplitOptions.RemoveEmptyEntries), false);
                 // Tag 9F53 is dropped unless the card number is detected as MasterCard. An empty
                 // card number keeps it.
                 if (!string.IsNullOrEmpty(CardNumber) && !IngenicoECR.CardDetection.IsMasterCardNumber(CardNumber))
@@ -1390,7 +1390,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
 
             if (scommand.StartsWith("33.05"))
             {
-                var emvTags = scommand.Split(new[] { (char)0x1C }, StringSplitOptions.RemoveEmptyEntries);
+                var emvTags = scommand.Split(new[] { (char)Fs }, StringSplitOptions.RemoveEmptyEntries);
                 var tags = ParseEmvTags(emvTags, false);
 
                 var transactionResponseTag = emvTags.FirstOrDefault(x => x.StartsWith("D1003"));
@@ -1752,9 +1752,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             // The capabilities go as a single field, T9F33 with length 03 and hex marker h, framed
             // by field separators.
             sb.Append("33.07.0000");
-            sb.Append((char)0x1C);
+            sb.Append((char)Fs);
             sb.Append("T9F33:03:h" + capabilities);
-            sb.Append((char)0x1C);
+            sb.Append((char)Fs);
             AddCommandToQueue(sb.ToString());
         }
 
@@ -1762,9 +1762,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         {
             var sb = new StringBuilder();
             sb.Append("33.09.0000");
-            sb.Append((char)0x1C);
+            sb.Append((char)Fs);
             sb.Append("A");
-            sb.Append((char)0x1C);
+            sb.Append((char)Fs);
             AddCommandToQueue(sb.ToString());
         }
 
@@ -2234,25 +2234,25 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             {
                 // Config writes use 60.group GS index GS value. The EMV branch queues two more
                 // 60.22 writes for credit, debit or no type.
-                AddCommandToQueue("60.05" + ((char)29).ToString() + "2" + ((char)29).ToString() + "1");
-                AddCommandToQueue("60.19" + ((char)29).ToString() + "1" + ((char)29).ToString() + "1");
+                AddCommandToQueue("60.05" + (char)Gs + "2" + (char)Gs + "1");
+                AddCommandToQueue("60.19" + (char)Gs + "1" + (char)Gs + "1");
                 if (!pType.HasValue || pType == PaymentType.Credit || pType == PaymentType.Debit)
                 {
-                    AddCommandToQueue("60.22" + ((char)29).ToString() + "1" + ((char)29).ToString() + "1");
-                    AddCommandToQueue("60.22" + ((char)29).ToString() + "2" + ((char)29).ToString() + "1");
+                    AddCommandToQueue("60.22" + (char)Gs + "1" + (char)Gs + "1");
+                    AddCommandToQueue("60.22" + (char)Gs + "2" + (char)Gs + "1");
                 }
             }
             else // disable EMV
             {
                 if (allowEmvCards)
                 {
-                    AddCommandToQueue("60.05" + ((char)29).ToString() + "2" + ((char)29).ToString() + "0");
+                    AddCommandToQueue("60.05" + (char)Gs + "2" + (char)Gs + "0");
                 }
                 else
                 {
-                    AddCommandToQueue("60.05" + ((char)29).ToString() + "2" + ((char)29).ToString() + "1");
+                    AddCommandToQueue("60.05" + (char)Gs + "2" + (char)Gs + "1");
                 }
-                AddCommandToQueue("60.19" + ((char)29).ToString() + "1" + ((char)29).ToString() + "0");
+                AddCommandToQueue("60.19" + (char)Gs + "1" + (char)Gs + "0");
             }
         }
 
@@ -2263,7 +2263,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
 
             if (enableEmv)
             {
-                AddCommandToQueue("61.91" + ((char)29).ToString() + "37");
+                AddCommandToQueue("61.91" + (char)Gs + "37");
             }
         }
 
@@ -2377,7 +2377,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             cmd.Append(approved ? "Approved" : "Declined");
             //The currently transmitted data ends here! Be Very careful editing anything below this line because Any 
             //Input should be added to the code above and should conform to the exact format given above!
-            cmd.Append((char)28);
+            cmd.Append((char)Fs);
 
             AddCommandToQueue(cmd.ToString());
             if (sendOffline)
@@ -2416,14 +2416,14 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                     var sendingTags = TlvUtils.GetTagSequence(receivedTags, AuthResEmvTags);
                     foreach (var sendingTag in sendingTags)
                     {
-                        cmd.Append((char)0x1C);
+                        cmd.Append((char)Fs);
                         cmd.AppendFormat("T{0}:{1}:h{2}", sendingTag.Item1, sendingTag.Item2, sendingTag.Item3);
                     }
                 }
             }
             else
             {
-                cmd.Append((char)0x1C);
+                cmd.Append((char)Fs);
                 // Without host EMV data, a fixed 8A value is sent for each outcome. Other
                 // responses send only an empty field.
                 switch (tranResponse)
@@ -2436,7 +2436,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
                         break;
                     case TransactionResponse.UnableToGoOnline:
                         cmd.Append("T8A:02:h5A33");
-                        cmd.Append((char)0x1C);
+                        cmd.Append((char)Fs);
                         cmd.Append("T9F10:05:h0000000001");
                         break;
                     default:

@@ -216,7 +216,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
                     {
                         // Each requested tag is sent FS-prefixed as T<tag>:<len>:h<hex>, and one
                         // closing FS follows the last tag.
-                        sb.Append((char)0x1C);
+                        sb.Append((char)Fs);
                         sb.AppendFormat("T{0}:{1}:h{2}", tagTuple.Item1, tagTuple.Item2, tagTuple.Item3);
                     }
             }
@@ -224,7 +224,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             {
                 // With no host EMV data, an authorisation response code is made up from the
                 // result. A result not listed here sends just the separators.
-                sb.Append((char)0x1C);
+                sb.Append((char)Fs);
                 switch (tranResponse)
                 {
                     case Interfaces.TransactionResponse.Approved:
@@ -235,12 +235,12 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
                         break;
                     case Interfaces.TransactionResponse.UnableToGoOnline:
                         sb.Append("T8A:02:h5A33");
-                        sb.Append((char)0x1C);
+                        sb.Append((char)Fs);
                         sb.Append("T9F10:05:h0000000001");
                         break;
                 }
             }
-            sb.Append((char)0x1C);
+            sb.Append((char)Fs);
 
             var flag = 4;
             string str1 = sb.ToString();
@@ -727,7 +727,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
             // Fields are split on the FS character and indexed by tag name. A tag that appears
             // twice makes ToDictionary throw, and a field without ':' maps to an empty value.
-            var _parces = pstring.Split((char)0x1C).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+            var _parces = pstring.Split((char)Fs).Where(s => !string.IsNullOrEmpty(s)).ToArray();
             var emvtags = _parces.ToDictionary(s => s.Split(':')[0], s => s.Split(':').Length > 2 ? s.Split(':')[2] : "");
             string track2;
             emvtags.TryGetValue("TFF21", out track2);
@@ -770,7 +770,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             // it.
             if (IsCreditSplitReturn()) return;
 
-            var tags = ParseEmvTags(pstring.Split((char)0x1C).Where(s => !string.IsNullOrEmpty(s)).ToArray(), false);
+            var tags = ParseEmvTags(pstring.Split((char)Fs).Where(s => !string.IsNullOrEmpty(s)).ToArray(), false);
             tags.RemoveAll(x => x.Item1.StartsWith("FF"));
             ProcessEmvTags(tags);
         }
@@ -855,12 +855,12 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             // Layout is FS, status, line-2 mode, the mp digit, amount, FS, message number. The
             // device reads these fields by position, so the order must not change.
             var msg = new StringBuilder()
-                .Append((char)0x1C)
+                .Append((char)Fs)
                 .Append(status)
                 .Append(lineDisp)
                 .Append(mp)
                 .Append(amt)
-                .Append((char)0x1C)
+                .Append((char)Fs)
                 .Append(msgN)
                 .ToString();
             IngenicoPa.Msr.DirectIO(103, ref flag, ref msg);
