@@ -358,7 +358,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         {
             int p1 = 0;
             string p2 = "";
-            if (Msr.DirectIO(13, ref p1, ref p2) == 0)
+            if (Msr.DirectIO((int)DirectIoFunctions.DioGetHealthStat, ref p1, ref p2) == 0)
             {
                 // DirectIO 13 returns the device properties as "key=value" text. A nonzero result
                 // gives null, and GetAProp turns that into an empty string.
@@ -402,7 +402,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
                 {
                     // This produces text such as "CcoTypeMsr Releasing failed: 5". It stops at the
                     // first device that fails, so later devices are not released.
-                    return string.Format("{0} {2} failed: {1}", cco, res, "Releasing");
+                    return string.Format("{0} Releasing failed: {1}", cco, res);
                 }
             }
             return string.Empty;
@@ -539,7 +539,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             int res;
             try
             {
-                res = _msr.DirectIO(145, ref p1, ref p2);
+                res = _msr.DirectIO((int)DirectIoFunctions.DioSaveFile, ref p1, ref p2);
             }
             finally
             {
@@ -559,7 +559,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         {
             int p1 = 0;
             string p2 = fileName;
-            if (_msr.DirectIO(149, ref p1, ref p2) != 0) return -1;
+            if (_msr.DirectIO((int)DirectIoFunctions.DioFileStatus, ref p1, ref p2) != 0) return -1;
 
             // The reply is split on runs of three spaces, and the first space-separated token of
             // the last column is parsed. For example, "EMVCNTB2B.XML   12345 bytes" gives 12345.
@@ -885,7 +885,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             string p2 = "PROMPTLINE1=" + message;
             // DisplayPrompt, ShowForm and BeginCapture use the _msr field directly, not the Msr
             // getter, so they assume the MSR object has already been created.
-            _msr.DirectIO(161, ref p1, ref p2);
+            _msr.DirectIO((int)DirectIoFunctions.DioSetUiaVariable, ref p1, ref p2);
             return p1;
         }
 
@@ -900,7 +900,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             // The payload is 'E' followed by the file name, with each part preceded by the 0x1C
             // separator character.
             string p2 = "" + '\u001C' + 'E' + '\u001C' + fileName;
-            return IngenicoPa.Msr.DirectIO(ENotClaimed, ref p1, ref p2);
+            return IngenicoPa.Msr.DirectIO((int)DirectIoFunctions.DioSmartcard, ref p1, ref p2);
         }
 
         public static int ShowForm(string formName, string promptLine = null, string line = null)
@@ -912,8 +912,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             }
 
             int p1 = 0;
-            string p2 = formName + "";
-            int result = _msr.DirectIO(146, ref p1, ref p2);
+            string p2 = formName;
+            int result = _msr.DirectIO((int)DirectIoFunctions.DioRunFile, ref p1, ref p2);
             if (result != 0)
             {
                 return result;
@@ -924,7 +924,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             if (promptLine != null)
             {
                 p2 = "PROMPTLINE1=" + promptLine;
-                result = _msr.DirectIO(161, ref p1, ref p2);
+                result = _msr.DirectIO((int)DirectIoFunctions.DioSetUiaVariable, ref p1, ref p2);
 
                 if (result != 0)
                     return result;
@@ -933,7 +933,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             if (line != null)
             {
                 p2 = "linedisplay1=" + line;
-                result = _msr.DirectIO(161, ref p1, ref p2);
+                result = _msr.DirectIO((int)DirectIoFunctions.DioSetUiaVariable, ref p1, ref p2);
                 return result;
             }
 
@@ -970,7 +970,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             if (!Healthy) { return InitErrCode; }
             int p1 = 0;
             string p2 = "";
-            return DirectIo(0x31, ref p1, ref p2, type);
+            return DirectIo((int)DirectIoFunctions.DioClearScreen, ref p1, ref p2, type);
         }
 
         public static int AttScreen()
@@ -1013,14 +1013,14 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
             int p1 = 0;
             string p2 = "PROMPTLINE1=" + promptLine;
-            result = _msr.DirectIO(161, ref p1, ref p2);
+            result = _msr.DirectIO((int)DirectIoFunctions.DioSetUiaVariable, ref p1, ref p2);
             if (result != 0)
             {
                 return result;
             }
 
             p2 = "linedisplay1=" + lineDisplay;
-            result = _msr.DirectIO(161, ref p1, ref p2);
+            result = _msr.DirectIO((int)DirectIoFunctions.DioSetUiaVariable, ref p1, ref p2);
             return result;
         }
 

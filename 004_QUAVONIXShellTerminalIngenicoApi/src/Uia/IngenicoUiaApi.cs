@@ -244,7 +244,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
             var flag = 4;
             string str1 = sb.ToString();
-            IngenicoPa.Msr.DirectIO(103, ref flag, ref str1);
+            IngenicoPa.Msr.DirectIO((int)DirectIoFunctions.DioSmartcard, ref flag, ref str1);
 
             // Only a declined chip transaction that used an online PIN ends the payment at this
             // point.
@@ -610,7 +610,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             if (PaymentType == PaymentType.Debit)
             {
                 const int transactionType = 1;
-                const int language = 1033;
+                const int language = (int)LangCodes.English;
                 const int terminalId = 5;
                 // Debit starts a DUKPT PIN session keyed to the account number. The PIN result
                 // comes back through OnPinPadDataRecieved.
@@ -863,7 +863,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
                 .Append((char)Fs)
                 .Append(msgN)
                 .ToString();
-            IngenicoPa.Msr.DirectIO(103, ref flag, ref msg);
+            IngenicoPa.Msr.DirectIO((int)DirectIoFunctions.DioSmartcard, ref flag, ref msg);
         }
 
         private void ResumeEmv()
@@ -871,7 +871,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             // Flag 21 with an "R" field resumes the chip flow after PIN entry has finished.
             var flag = 21;
             var msg = "\u001CR\u001C";
-            IngenicoPa.Msr.DirectIO(103, ref flag, ref msg);
+            IngenicoPa.Msr.DirectIO((int)DirectIoFunctions.DioSmartcard, ref flag, ref msg);
         }
 
         private void ParsePinBlock()
@@ -940,7 +940,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         protected void OnOnlinePinRequest(string pstring)
         {
             const int transactionType = 1;
-            const int language = 1033;
+            const int language = (int)LangCodes.English;
             const int terminalId = 5;
             var result = IngenicoPa.BeginEftTransaction(transactionType, language, AccountNumber, "DUKPT", terminalId);
             if (result == 0)
