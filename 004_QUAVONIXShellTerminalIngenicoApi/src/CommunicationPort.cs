@@ -14,13 +14,13 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         private TransactionCanceled _onCancel;
         private DataReceived _onDataReceived;
 
-        public CommunicationPort(CommunicationPortType type, TransactionCanceled сanceled, DataReceived received,
-            PinPadActivityLog absLogger)
+        public CommunicationPort(CommunicationPortType type, TransactionCanceled canceled, DataReceived received,
+            PinPadActivityLog logger)
         {
-            _logger = absLogger;
+            _logger = logger;
             _logger.WriteToEventLog("(cc#1) CommunicationController Constructor 1");
             Type = type;
-            _onCancel = сanceled;
+            _onCancel = canceled;
             _onDataReceived = received;
         }
 

@@ -26,7 +26,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         public PinPadActivityLog()
         {
             // When logging is off, no queue or thread is created, so WriteToEventLog does nothing.
-            if (!WritePiPadOperationLog)
+            if (!WritePinPadOperationLog)
                 return;
             try
             {
@@ -77,7 +77,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
             }
         }
 
-        private bool WritePiPadOperationLog
+        private bool WritePinPadOperationLog
         {
             get
             {
@@ -131,7 +131,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
 
         public void WriteToEventLog(string text, bool addStack)
         {
-            if (!WritePiPadOperationLog || _logQueue == null)
+            if (!WritePinPadOperationLog || _logQueue == null)
                 return;
 
             // The flag is static, so only the first message of the process, across all instances,
@@ -165,7 +165,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
         {
             // The loop runs while the setting stays on. It stops only through Close, which turns
             // the setting off.
-            while (WritePiPadOperationLog)
+            while (WritePinPadOperationLog)
             {
                 Thread.Sleep(100);
                 string data = null;

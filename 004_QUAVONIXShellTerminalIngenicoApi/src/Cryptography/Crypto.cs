@@ -22,10 +22,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Cryptography
             {
                 if (_rsaPub == null)
                 {
-                    var publicKeyStr = publicKey;
-                    var privateKeyStr = privateKey;
-                    _rsaPub = OpenSslKey.DecodePemPubKey(publicKeyStr);
-                    _rsaPriv = OpenSslKey.DecodePem8Key(privateKeyStr);
+                    _rsaPub = OpenSslKey.DecodePemPubKey(publicKey);
+                    _rsaPriv = OpenSslKey.DecodePem8Key(privateKey);
                 }
             }
         }

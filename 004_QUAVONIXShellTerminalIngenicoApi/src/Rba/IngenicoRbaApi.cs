@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Interfaces;
 using QUAVONIX.Shell.Terminal.IngenicoApi.Utils;
-using QUAVONIX.Shell.Terminal.IngenicoApi;
 
 namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
 {
@@ -106,7 +105,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private const string OfflineCommandFormat = "00.0000";
         private const string CommandFormat = "00.0########";
         
-        private const int DefaultDisplayChartsWidth = 21;
+        private const int DefaultDisplayCharsWidth = 21;
 
         public static readonly decimal LineItemDisplay = 28.91000104m;
         public static readonly decimal BottomLineDisplay = 28.91000120m;
@@ -198,7 +197,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private EventWaitHandle _queueWaitHandle;
 
         private volatile bool _sendAck;
-        protected int DisplayChartsWidth = DefaultDisplayChartsWidth;
+        protected int DisplayCharsWidth = DefaultDisplayCharsWidth;
 
         protected CommunicationPortType CommunicationPortType;
         protected PinPadActivityLog Logger;
@@ -220,9 +219,9 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             TransactionCanceled canceled,
             SignatureReceived signatureReceived,
             DeviceStatusChanged statusChanged,
-            PinPadActivityLog absLogger)
+            PinPadActivityLog logger)
         {
-            Logger = absLogger;
+            Logger = logger;
             Logger.WriteToEventLog("(ecr#1) IngenicoECR Constructor 1");
             OnCardDataReceived += cardDataReceived;
             OnCancel += canceled;
@@ -2125,14 +2124,14 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         {
             Logger.WriteToEventLog("(ecr#13) SendAmount");
 
-            if (DisplayChartsWidth == DefaultDisplayChartsWidth)
+            if (DisplayCharsWidth == DefaultDisplayCharsWidth)
             {
                 var amountString = "";
                 // At the default width of 21, the 19-character label is padded with two spaces and
                 // no amount is shown on this line.
                 var st = "TRANSACTION AMOUNT:";
                 AddCommandToQueue(LineItemDisplay.ToString(CultureInfo.InvariantCulture) + st +
-                                  amountString.PadLeft(DisplayChartsWidth - st.Length, ' '));
+                                  amountString.PadLeft(DisplayCharsWidth - st.Length, ' '));
             }
             else
             {
@@ -2150,14 +2149,14 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         {
             Logger.WriteToEventLog("(ecr#13) SendTotalAmount");
 
-            if (DisplayChartsWidth == DefaultDisplayChartsWidth)
+            if (DisplayCharsWidth == DefaultDisplayCharsWidth)
             {
                 // The amount is right-aligned in 21 columns. Example: "$1,234.50" (9 characters)
                 // gets 12 leading spaces.
                 var amountString = "$" + amount.ToString("n", new CultureInfo("en-US"));
                 var st = "";
                 AddCommandToQueue(LineItemDisplay.ToString(CultureInfo.InvariantCulture) + st +
-                                      amountString.PadLeft(DisplayChartsWidth - st.Length, ' '));
+                                      amountString.PadLeft(DisplayCharsWidth - st.Length, ' '));
             }
             else
             {

@@ -17,8 +17,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
 
         public IngenicoRbaIPP320(string port, CardDataReceived cardDataReceived, TransactionCanceled canceled,
             DeviceStatusChanged statusChanged, int comBaudRate, string comParity,
-            float comStopBits, int comDataBits, int comWriteReadTimeout, PinPadActivityLog absLogger) : base(
-            cardDataReceived, canceled, null, statusChanged, absLogger)
+            float comStopBits, int comDataBits, int comWriteReadTimeout, PinPadActivityLog logger) : base(
+            cardDataReceived, canceled, null, statusChanged, logger)
         {
             // Colons are stripped from the port name, so "COM3:" becomes "COM3".
             _portName = port.Replace(":", "");
@@ -28,7 +28,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
             _comDataBits = comDataBits;
             _comWriteReadTimeout = comWriteReadTimeout;
             CommunicationPortType = CommunicationPortType.ComPort;
-            DisplayChartsWidth = 21;
+            DisplayCharsWidth = 21;
             SupportsSignatureCapture = false;
         }
 

@@ -11,13 +11,13 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Rba
         private readonly int _usbProductId;
 
         public IngenicoRbaIsc250(CardDataReceived cardDataReceived, TransactionCanceled canceled,
-            SignatureReceived signatureReceived, DeviceStatusChanged statusChanged, int usbVendorId, int usbProductId, PinPadActivityLog absLogger) : 
-            base(cardDataReceived, canceled, signatureReceived, statusChanged, absLogger)
+            SignatureReceived signatureReceived, DeviceStatusChanged statusChanged, int usbVendorId, int usbProductId, PinPadActivityLog logger) : 
+            base(cardDataReceived, canceled, signatureReceived, statusChanged, logger)
         {
             _usbVendorId = usbVendorId;
             _usbProductId = usbProductId;
             CommunicationPortType = CommunicationPortType.Hid;
-            DisplayChartsWidth = 39;
+            DisplayCharsWidth = 39;
             SupportsSignatureCapture = true;
         }
 

@@ -19,27 +19,27 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
         private readonly PinPadActivityLog _logger;
         private readonly SignProc _signCapturer;
-        private readonly Action _sndSgn;
+        private readonly Action _sendSignature;
 
         private bool _msrFallbackScreen;
         private bool _cardInserted;
 
-        protected int DisplayChartsWidth = 21;
+        protected int DisplayCharsWidth = 21;
 
         public IngenicoUiaApi(CardDataReceived cardDataReceived,
                     TransactionCanceled canceled,
                     SignatureReceived signatureReceived,
                     DeviceStatusChanged statusChanged,
-                    PinPadActivityLog absLogger)
+                    PinPadActivityLog logger)
         {
             SupportsSignatureCapture = true;
-            _logger = absLogger;
+            _logger = logger;
             IngenicoPa.ActLogger = _logger;
             OnCardDataReceived += cardDataReceived;
             OnCancel += canceled;
             OnSignatureReceived += signatureReceived;
             OnDeviceStatusChange += statusChanged;
-            _sndSgn = SendSignature;
+            _sendSignature = SendSignature;
             _signCapturer = new SignProc();
             _logger.WriteToEventLog("(uiaEcr1) UIA IngenicoECR Constructor 1");
         }
@@ -182,11 +182,11 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
         }
         public void SendTransactionResponse(Interfaces.TransactionResponse tranResponse, bool goOffline)
         {
-            var responceCodeString = tranResponse == Interfaces.TransactionResponse.Approved ? "Approved" : "Declined";
+            var responseCodeString = tranResponse == Interfaces.TransactionResponse.Approved ? "Approved" : "Declined";
 
-            var ss = String.Format("TerminalSerialNumber = {0}, TransactionNumber = {1}, Date{2:yyMMdd}, {3}", TerminalSerialNumber, TransactionNumber, DateTime.Now, responceCodeString);
+            var ss = String.Format("TerminalSerialNumber = {0}, TransactionNumber = {1}, Date{2:yyMMdd}, {3}", TerminalSerialNumber, TransactionNumber, DateTime.Now, responseCodeString);
             _logger.WriteToEventLog($"(uiaEcr15) Send_TransResponce {ss}");
-            IngenicoPa.ShowForm("msg.k3z", responceCodeString);
+            IngenicoPa.ShowForm("msg.k3z", responseCodeString);
             if (goOffline)
                 SendOffline(3);
         }
@@ -509,7 +509,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
                 // The signature image is built later through the current thread's dispatcher
                 // rather than inside the device event; this relies on that thread pumping a
                 // dispatcher.
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(_sndSgn);
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(_sendSignature);
             }
             else
             {
@@ -727,8 +727,8 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
             // Fields are split on the FS character and indexed by tag name. A tag that appears
             // twice makes ToDictionary throw, and a field without ':' maps to an empty value.
-            var _parces = pstring.Split((char)Fs).Where(s => !string.IsNullOrEmpty(s)).ToArray();
-            var emvtags = _parces.ToDictionary(s => s.Split(':')[0], s => s.Split(':').Length > 2 ? s.Split(':')[2] : "");
+            var fields = pstring.Split((char)Fs).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+            var emvtags = fields.ToDictionary(s => s.Split(':')[0], s => s.Split(':').Length > 2 ? s.Split(':')[2] : "");
             string track2;
             emvtags.TryGetValue("TFF21", out track2);
             // TFF21 holds the encrypted track 2. Its first character is a type prefix, so only the
@@ -755,7 +755,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             if (IsCreditSplitReturn())
             {
                 if (TransactionType == Interfaces.TransactionType.SplitReturn) NeedRemoveCard = true;
-                var tags = ParseEmvTags(_parces, false);
+                var tags = ParseEmvTags(fields, false);
                 // FF-prefixed tags are device-private, so they are removed before the tags are
                 // passed to ProcessEmvTags.
                 tags.RemoveAll(x => x.Item1.StartsWith("FF"));

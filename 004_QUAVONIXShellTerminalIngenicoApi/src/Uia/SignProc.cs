@@ -1,5 +1,3 @@
-using QUAVONIX.Shell.Terminal.IngenicoApi.Uia;
-
 namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 {
     public class SignProc
@@ -23,11 +21,11 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
 
                 // Encoding.Default is the system ANSI code page, so the returned bytes depend on
                 // the machine's regional settings.
-                var ecoding = System.Text.Encoding.Default;
-                var base64 = ecoding.GetBytes(baseframe);
-                var bigimage = ecoding.GetBytes(bigframe);
+                var encoding = System.Text.Encoding.Default;
+                var baseImage = encoding.GetBytes(baseframe);
+                var bigimage = encoding.GetBytes(bigframe);
 
-                return new System.Tuple<byte[], byte[]>(base64, bigimage);
+                return new System.Tuple<byte[], byte[]>(baseImage, bigimage);
             }
         }
 
