@@ -78,17 +78,15 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi
 
         private void HID_OnDataReceived(byte[] data)
         {
-            var rawData = data;
-
             // Reports of two bytes or fewer carry no payload after the header and are dropped.
-            if (rawData.Length < 3)
+            if (data.Length < 3)
                 return;
 
             // The first two bytes are stripped as header, mirroring the two header bytes
             // WriteToHid puts on each packet.
-            var deviceData = new byte[rawData.Length - 2];
+            var deviceData = new byte[data.Length - 2];
 
-            Array.Copy(rawData, 2, deviceData, 0, deviceData.Length);
+            Array.Copy(data, 2, deviceData, 0, deviceData.Length);
 
             _onDataReceived?.Invoke(deviceData);
         }

@@ -850,7 +850,7 @@ namespace QUAVONIX.Shell.Terminal.IngenicoApi.Uia
             // The amount goes out in cents, with the fraction truncated by the int cast and zero
             // padded to 8 digits: 12.345 becomes "00001234". Amounts above int.MaxValue cents
             // overflow.
-            var amt = ((int)(amount * 100)).ToString("D8"); //Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed // Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed
+            var amt = ((int)(amount * 100)).ToString("D8"); //Authorized amount in 8 bytes ASCII including two implied decimal places with leading zeros if needed
 
             // Layout is FS, status, line-2 mode, the mp digit, amount, FS, message number. The
             // device reads these fields by position, so the order must not change.
