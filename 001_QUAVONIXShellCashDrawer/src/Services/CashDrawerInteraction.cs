@@ -32,23 +32,15 @@ namespace QUAVONIX.Shell.CashDrawer.Services
             try
             {
 
-                var isM_SModel = false;
                 if (!isModel(printerNames))
-                {
-                    isM_SModel = true;
-                    if (printerNames != null && printerNames.Length > 0)
-                    {
-                        // Resolves the 16″ drawer's type and port for the given printer; the
-                        // result is null if no configuration entry matches.
-                        configDrawer = ConfigureCashDrawer(Cash_Drawer, printerNames[0]);
-                    }
-                }
-                if (isM_SModel)
                 {
                     // The M-S drawer needs a printer name; without one only the 16″ drawer is
                     // opened, with the given configDrawer if there is one.
                     if (printerNames != null && printerNames.Length > 0)
                     {
+                        // Resolves the 16″ drawer's type and port for the given printer; the
+                        // result is null if no configuration entry matches.
+                        configDrawer = ConfigureCashDrawer(Cash_Drawer, printerNames[0]);
                         var  configDrawer_MS = ConfigureCashDrawer(MS_Cash_Drawer, printerNames[0]);
                         // The M-S result is discarded, so only the 16″ attempt decides the
                         // returned response.
